@@ -1,0 +1,7 @@
+namespace Explorer.Model
+{
+    public class Utils
+    {
+
+    }
+}

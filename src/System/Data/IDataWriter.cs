@@ -1,0 +1,9 @@
+using System;
+
+namespace System.Data
+{
+	public interface IDataWriter : IDisposable
+	{
+		void Write(DataRow row);
+	}
+}

@@ -1,0 +1,77 @@
+using System;
+using System.Collections;
+using System.Windows.Forms;
+
+namespace System.Windows.Forms
+{
+	internal class QueueEntry
+	{
+		public IdleTask Task;
+	}
+
+	public class IdleTask : IDisposable
+	{
+		static IdleTask()
+		{
+			guard = new IdleQueue();
+		}
+
+		// Queue guard, only one instance is necessary
+		private static IdleQueue guard;
+
+		// Wrap-up shared queue entry of a queue item
+		internal QueueEntry queue;
+
+		protected Delegate handler;
+
+		protected object[] args;
+
+		// Bank to queue a task into idle queue
+		public IdleTask()
+		{
+			// Every instance enters the shared queue as soon as it is constructed.
+			guard.Add(this);
+		}
+
+		~IdleTask()
+		{
+			Dispose(false);
+		}
+
+		public void Dispose()
+		{
+			Dispose(true);
+			GC.SuppressFinalize(this);
+		}
+
+		/// <summary>
+		/// Disposing clears the queue entry's task, so the queue holds no reference to this task
+		/// afterwards.
+		/// </summary>
+		private void Dispose(bool disposing)
+		{
+			if (disposing && queue != null)
+			{
+				queue.Task = null;
+				queue = null;
+			}
+		}
+
+		/// <summary>
+		/// The returned IDisposable can be disposed to drop the task from the queue.
+		/// </summary>
+		public static IDisposable New(MethodInvoker handler)
+		{
+			return new IdleTask() { handler = handler };
+		}
+
+		/// <summary>
+		/// Milord, please execute assigned method delegate!
+		/// </summary>
+		public virtual void Execute()
+		{
+			// Messaging overhead, but fine by FDD
+			handler.DynamicInvoke(args);
+		}
+	}
+}
