@@ -4,7 +4,6 @@ using System.Linq;
 using System.Xml.Serialization;
 
 using Quest.Atomic;
-using Quest.Atomic.Semantic;
 
 namespace Quest.Atomic.Graph2D
 {

@@ -4,7 +4,6 @@ using System.Xml;
 using Structure.Graph2D.IO;
 using System.IO;
 using System.Drawing;
-using System.Text;
 using Structure.Graph2D.yWorks;
 
 namespace Structure.Graph2D.GraphML

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.IO;
+using System.Threading;
 using ICSharpCode.SharpZipLib.Zip;
 
 namespace System.IO.Compression
