@@ -49,9 +49,7 @@ namespace Prolog.Memory
       Operators.Add(1150, OperatorType.xfy, new string[] { "->" });
       Operators.Add(1100, OperatorType.fx, new string[] { "dynamic" });
       Operators.Add(1100, OperatorType.xfy, new string[] { ";" });
-      // The comma operator is registered with a trailing space, so a lookup by "," alone does not
-      // match it.
-      Operators.Add(1000, OperatorType.xfy, new string[] { ", " });
+      Operators.Add(1000, OperatorType.xfy, new string[] { "," });
       Operators.Add(900, OperatorType.fy, new string[] { "\\+", "not" });
       Operators.Add(700, OperatorType.xfx, new string[] {
         "=", "\\=", "is", "=..", "==", "\\==",
