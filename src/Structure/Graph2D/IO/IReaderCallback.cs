@@ -1,4 +1,3 @@
-using Quest.Graph2D;
 namespace Structure.Graph2D.IO
 {
 	/// <summary>

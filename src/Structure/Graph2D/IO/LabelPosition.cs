@@ -1,5 +1,4 @@
 using System.Xml.Serialization;
-using Quest.Graph2D;
 
 namespace Structure.Graph2D.IO
 {

@@ -1,7 +1,6 @@
 using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.Xml.Serialization;
-using Quest.Graph2D;
 using Structure.Graph2D.IO;
 
 namespace Structure.Graph2D.IO
