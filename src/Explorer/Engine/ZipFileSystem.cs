@@ -26,7 +26,7 @@ namespace Explorer.Engine
             {
                 try
                 {
-                    _base = new ICSharpCode.SharpZipLib.Zip.ZipFile(Path.GetFullPath(fileName), ZipFile.OpenMode.Untracked);
+                    _base = new ICSharpCode.SharpZipLib.Zip.ZipFile(Path.GetFullPath(fileName));
                 }
                 catch
                 {
