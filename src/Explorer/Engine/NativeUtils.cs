@@ -47,6 +47,8 @@ namespace Explorer.Engine
         {
             if (string.IsNullOrEmpty(fullName))
                 return "";
+            // Mono's full names use "/"; under MONO_IOMAP=all the "\" paths made here still open.
+            fullName = fullName.Replace(Path.DirectorySeparatorChar, '\\');
             if (fullName.EndsWith(@":\"))
                 return "";
             if (fullName.EndsWith(@"\"))

@@ -43,9 +43,9 @@ namespace Explorer.Model
                 if (xvalid && yvalid)
                     return -DateTime.Compare(x.LastWriteTime, y.LastWriteTime);
                 if (xvalid)
-                    return 1;
-                if (yvalid)
                     return -1;
+                if (yvalid)
+                    return 1;
                 return 0;
             }
             else
