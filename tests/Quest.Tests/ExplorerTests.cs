@@ -11,7 +11,7 @@ using Xunit;
 
 namespace Quest.Tests
 {
-	// Native paths come back with "\" and need MONO_IOMAP=all under Mono, as the program does.
+	// Explorer paths use "\"; under Mono the tests run with MONO_IOMAP=all, like the program.
 	public class ExplorerTests : IDisposable
 	{
 		readonly string _dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
