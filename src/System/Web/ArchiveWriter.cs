@@ -37,6 +37,11 @@ namespace System.Web
 				_output.Flush();
 			}
 			
+			public override void Write(char value)
+			{
+				_output.Write(value);
+			}
+			
 			public override void Write(char[] buffer)
 			{
 				_output.Write(buffer);
