@@ -78,6 +78,78 @@ namespace Quest.Tests
 		}
 
 		[Fact]
+		public void ZipFileRenamesCaseClashesAndSkipsEntriesOutsideTheFolder()
+		{
+			var folder = NewFolder();
+			try
+			{
+				var archive = Path.Combine(folder, "data.zip");
+				using (var zip = (ICompressedFile)Zip(".ctor", archive))
+				{
+					File.WriteAllText(zip.CreateFile("Data.txt"), "upper");
+					var clash = zip.CreateFile("data.txt");
+					Assert.Equal("_$1.txt", Path.GetFileName(clash));
+					Assert.Equal("data.txt", zip.TemporaryNameToCompressedName(clash));
+					File.WriteAllText(clash, "lower");
+				}
+				using (var zip = (ICompressedFile)Zip(".ctor", archive, FileMode.Open, FileAccess.Read))
+					Assert.Equal("lower", File.ReadAllText(zip.CompressedNameToTemporaryName("data.txt")));
+
+				var evil = Path.Combine(folder, "evil.zip");
+				using (var output = new ICSharpCode.SharpZipLib.Zip.ZipOutputStream(File.Create(evil)))
+				{
+					output.PutNextEntry(new ICSharpCode.SharpZipLib.Zip.ZipEntry("../escaped.txt"));
+					output.WriteByte(1);
+					output.PutNextEntry(new ICSharpCode.SharpZipLib.Zip.ZipEntry("kept.txt"));
+					output.WriteByte(2);
+				}
+				var target = Path.Combine(folder, "out");
+				Directory.CreateDirectory(target);
+				Zip("Extract", evil, target);
+				Assert.True(File.Exists(Path.Combine(target, "kept.txt")));
+				Assert.False(File.Exists(Path.Combine(folder, "escaped.txt")));
+			}
+			finally
+			{
+				Directory.Delete(folder, true);
+			}
+		}
+
+		[Fact]
+		public void PersistentListReusesFreedSlotsAndPostponesRemovalWhileWalked()
+		{
+			var file = Path.GetTempFileName();
+			File.Delete(file);
+			try
+			{
+				var list = new PersistentList(file, 16);
+				uint one = list.Add("one"), two = list.Add("two"), three = list.Add("three");
+				Assert.Throws<ArgumentOutOfRangeException>(() => list.Add("nine chars"));
+
+				var walk = list.GetEnumerator();
+				Assert.True(walk.MoveNext());
+				Assert.True(list.Remove(one));
+				Assert.True(list.Remove(two));
+				Assert.False(list.Remove(two));
+				Assert.Null(list.GetDataAsString(one));
+				Assert.True(walk.MoveNext());
+				Assert.Equal(three, walk.Current);
+				walk.Dispose();
+
+				Assert.Equal(two, list.Add("four"));
+				Assert.Equal(one, list.Add(new byte[] { 5 }));
+				Assert.Equal(new[] { three, two, one }, new List<uint>(list).ToArray());
+				Assert.Equal("four", new PersistentList(file, 16).GetDataAsString(two));
+				Assert.Null(list.GetDataAsString(one));
+				Assert.Throws<NotSupportedException>(() => new PersistentList(file, 32).GetDataAsString(one));
+			}
+			finally
+			{
+				File.Delete(file);
+			}
+		}
+
+		[Fact]
 		public void S4_FileStreamDetectsEncoding()
 		{
 			var folder = NewFolder();
