@@ -300,8 +300,7 @@ namespace System.Threading
 				value += item.Progress;
 			}
 			// The progress of every slice is summed and passed on. The value passed to Step is
-			// ignored, and the value forwarded is always this sum, which lies in the own range
-			// 0.._addedMax.
+			// ignored, and the value forwarded is always this sum.
 			return base.Step(value);
 		}
 
