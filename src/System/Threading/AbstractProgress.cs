@@ -301,7 +301,7 @@ namespace System.Threading
 			}
 			// The progress of every slice is summed and passed on. The value passed to Step is
 			// ignored, and the value forwarded is always this sum.
-			return base.Step(_parentMin + value);
+			return base.Step(value);
 		}
 
 		public override void Open(UInt64 min, UInt64 max)
