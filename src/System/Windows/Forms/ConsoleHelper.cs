@@ -20,7 +20,8 @@ namespace System.Windows.Forms
 		/// </summary>
 		public static void Run(Form mainForm)
 		{
-			IntPtr hwnd = GetWindow();
+			// Only Windows has a console window to hide.
+			IntPtr hwnd = EnvironmentHelper.EnvironmentSupports(EnvironmentFeature.WindowsNativeLibraries) ? GetWindow() : IntPtr.Zero;
 			if (hwnd != IntPtr.Zero)
 				ShowWindow(hwnd, SW_HIDE);
 			Application.Run(mainForm);
