@@ -49,11 +49,11 @@ namespace System.Windows.Forms
 		}
 	
 		/// <summary>
-		/// Returns true when the form is in the disabled set.
+		/// Returns false when the form is in the disabled set.
 		/// </summary>
 		public static bool GetEnabled(Form owner)
 		{
-			return (_disablers != null) && (_disablers.ContainsKey(owner));
+			return (_disablers == null) || (!_disablers.ContainsKey(owner));
 		}
 
 		private class Disablers : Dictionary<Form, Disabler>
