@@ -32,6 +32,9 @@ namespace Quest.Atomic
 		string Name { get; }
 
 		void Loaded(IAtomCollection collection);
+
+		bool _CachedGetFieldsTryGetValue(string cacheKey, out IAtomFieldInfo[] fields);
+		void _CachedGetFieldsAdd(string cacheKey, IAtomFieldInfo[] fields);
 	}
 	#endregion
 
@@ -219,6 +222,10 @@ namespace Quest.Atomic
 
 		object GetValue(IAtom fieldOwner);
 		void SetValue(IAtom fieldOwner, object value);
+
+		bool? _CachedIsLinkable { get; set; }
+		IList<IAtomCollection> _CachedBindCompatible { get; set; }
+		IAtomCollection _CachedExactlyCompatibleCollection { get; set; }
 	}
 	#endregion
 

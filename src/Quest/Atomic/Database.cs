@@ -7,6 +7,7 @@ using System.Reflection;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Configuration;
+using System.Data;
 
 namespace Quest.Atomic
 {

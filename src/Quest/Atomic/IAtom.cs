@@ -19,6 +19,8 @@ namespace Quest.Atomic
 		int ID { get; set; }
 		string UUID { get; set; }
 
+		IAtomCollection Owner { get; }
+
 		IAtomFactoryInfo GetFactory();
 
 		System.Collections.Generic.IList<IAtom> SelectCandidates(IAtomFieldInfo field);

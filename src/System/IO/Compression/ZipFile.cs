@@ -13,8 +13,9 @@ namespace System.IO.Compression
         {
             try
             {
-                // Reads only the first four bytes, the local file header signature that starts a
-                // zip archive; any read or open error means not valid.
+                // Reads only the first four bytes: the local file header signature that starts a
+                // zip archive, or the end of central directory signature that starts an empty one;
+                // any read or open error means not valid.
                 Stream stream = new FileStream(fileName, FileMode.Open, FileAccess.Read);
                 try
                 {
@@ -23,7 +24,7 @@ namespace System.IO.Compression
                     int b3 = stream.ReadByte();
                     int b4 = stream.ReadByte();
 
-                    if ((b1 == 0x50) && (b2 == 0x4b) && (b3 == 0x03) && (b4 == 0x04))
+                    if ((b1 == 0x50) && (b2 == 0x4b) && (((b3 == 0x03) && (b4 == 0x04)) || ((b3 == 0x05) && (b4 == 0x06))))
                     {
                         return true;
                     }
