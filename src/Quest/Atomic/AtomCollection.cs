@@ -857,8 +857,8 @@ namespace Quest.Atomic
 		}
 		#endregion
 
-		#region private void Clear()
-		private void Clear()
+		#region internal void Clear()
+		internal void Clear()
 		{
 			_list.Clear();
 		}

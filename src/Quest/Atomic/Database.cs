@@ -292,6 +292,10 @@ namespace Quest.Atomic
 				Binder.BeginUpdate();
 				try
 				{
+					// All collections are emptied first, so that no reference binds to a record
+					// left from an earlier load of a collection that comes later.
+					foreach (AtomCollection collection in Binder)
+						collection.Clear();
 					foreach (AtomCollection collection in Binder)
 						collection.Load(_home);
 				}
