@@ -123,6 +123,21 @@ namespace Quest.Tests
 		}
 
 		[Fact]
+		public void D2_CsvWithoutByteOrderMarkUsesCodePageAndAnyCaseHeader()
+		{
+			var zip = Path.Combine(dir, "data.zip");
+			using (var db = new Db { DataFileName = zip })
+			{
+				db.CodePage = 1252;
+				var text = "id,NAME,manager\r\n3,Caf\u00e9,\r\n,\"\",3\r\n";
+				File.WriteAllBytes(db.GetFileName("Person.csv"), System.Text.Encoding.GetEncoding(1252).GetBytes(text));
+				db.DataFileName = zip;
+				Assert.Equal(new[] { null, null, "Caf\u00e9", "" }, db.People.Select(p => ((Person)p).Name));
+				Assert.Same(db.People[3], ((Person)db.People[4]).Manager);
+			}
+		}
+
+		[Fact]
 		public void D3_SelectByLinkFieldAndNameCandidatesAndView()
 		{
 			using (var db = new Db())

@@ -133,7 +133,7 @@ namespace Quest.Atomic {
 					var pass = new List<IAtomFieldInfo>(temp);
 					temp.Clear();
 					for(var i=0;i<names.Length;i++){
-						var info = pass.Where(f => f.Name == names[i]).FirstOrDefault();
+						var info = pass.Where(f => 0 == String.Compare(f.Name, names[i], true)).FirstOrDefault();
 						if(info!=null){
 							temp.Add(info);
 						}
