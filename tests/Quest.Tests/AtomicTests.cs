@@ -52,7 +52,7 @@ namespace Quest.Tests
 		[Fact]
 		public void D1_NewFillsGapsAndDeleteUnlinksAndShiftsIDs()
 		{
-			using (var db = new Db())
+			using (var db = new Db { DataFileName = null })
 			{
 				var a = NewPerson(db, "a");
 				var c = (Person)db.People.New(3);
