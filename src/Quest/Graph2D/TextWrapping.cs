@@ -1,6 +1,4 @@
 using System.Xml.Serialization;
-using Structure.Graph2D.IO;
-using Quest.Graph2D.Gui;
 
 namespace Quest.Graph2D
 {

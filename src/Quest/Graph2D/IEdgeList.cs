@@ -1,0 +1,9 @@
+using System.Collections.Generic;
+
+namespace Quest.Graph2D
+{
+	public interface IEdgeList : IList<Edge>
+	{
+		void Add(IList<Edge> list);
+	}
+}

@@ -1,0 +1,8 @@
+namespace Quest.Graph2D
+{
+	public interface IGraph
+	{
+		INodeList NeighboursOf(Node root);
+		INodeList NeighboursOf(INodeList roots);
+	}
+}
