@@ -154,7 +154,7 @@ namespace SvgNet.SvgGdi
 				"text-anchor", new[] { "start", "middle", "end" }[across],
 				"dominant-baseline", new[] { "text-before-edge", "central", "text-after-edge" }[down],
 				"font-family", font.FontFamily.Name,
-				"font-size", font.SizeInPoints + "pt",
+				"font-size", font.SizeInPoints.ToString(CultureInfo.InvariantCulture) + "pt",
 				"fill", ToSvg(color), "fill-opacity", color.A / 255f, "text-rendering", TextRendering).InnerText = text;
 		}
 
