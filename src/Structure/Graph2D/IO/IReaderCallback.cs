@@ -1,3 +1,4 @@
+using Quest.Graph2D;
 namespace Structure.Graph2D.IO
 {
 	/// <summary>

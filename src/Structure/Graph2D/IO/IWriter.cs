@@ -1,4 +1,5 @@
 using System;
+using Quest.Graph2D;
 namespace Structure.Graph2D.IO
 {
 	/// <summary>

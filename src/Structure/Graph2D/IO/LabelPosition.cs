@@ -1,4 +1,5 @@
 using System.Xml.Serialization;
+using Quest.Graph2D;
 
 namespace Structure.Graph2D.IO
 {

@@ -1,6 +1,7 @@
 using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.Xml.Serialization;
+using Quest.Graph2D;
 using Structure.Graph2D.IO;
 
 namespace Structure.Graph2D.IO
