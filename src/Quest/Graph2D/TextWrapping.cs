@@ -1,4 +1,6 @@
 using System.Xml.Serialization;
+using Structure.Graph2D.IO;
+using Quest.Graph2D.Gui;
 
 namespace Quest.Graph2D
 {

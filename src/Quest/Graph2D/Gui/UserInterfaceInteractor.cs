@@ -6,7 +6,8 @@ namespace Quest.Graph2D.Gui
 	public enum ResponseMode
 	{
 		Interactive,
-		Lazy
+		Lazy,
+		ImmediateResponse
 	}
 
 	public enum SelectingOperation
