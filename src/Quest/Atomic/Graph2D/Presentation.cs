@@ -113,11 +113,12 @@ namespace Quest.Atomic.Graph2D
 		public object Clone()
 		{
 			FieldTemplates result = new FieldTemplates();
+			var copies = new Dictionary<FieldTemplate, FieldTemplate>();
 			foreach (KeyValuePair<string, FieldTemplate> p in this)
-				result.Add(p.Key, (FieldTemplate)p.Value.Clone());
-			// The clone's ordered list holds the original FieldTemplate objects, not the copies
-			// stored in the dictionary.
-			result._list.AddRange(_list);
+				result.Add(p.Key, copies[p.Value] = (FieldTemplate)p.Value.Clone());
+			// The clone's ordered list holds the same copies as its dictionary.
+			foreach (FieldTemplate t in _list)
+				result._list.Add(t == null ? null : copies[t]);
 			return result;
 		}
 		#endregion
