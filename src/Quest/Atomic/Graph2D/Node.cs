@@ -25,7 +25,7 @@ namespace Quest.Atomic.Graph2D
 				return true;
 			// Throws if Data is null, since the fields are read from Data.
 			foreach (IAtomFieldInfo info in AtomInfo.GetFields(Data, AtomInfo.FieldFlags.Editable))
-				if (Quest.Graph2D.Node.Contains((string)info.GetValue(Data), filterExpression))
+				if (Quest.Graph2D.Node.Contains(Convert.ToString(info.GetValue(Data)), filterExpression))
 					return true;
 			return false;
 		}
