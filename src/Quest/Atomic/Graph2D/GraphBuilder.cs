@@ -388,12 +388,12 @@ namespace Quest.Atomic.Graph2D {
 				foreach (var kv in node.Attributes) {
 					var info = AtomInfo.GetField(node.Factory,kv.Key,AtomInfo.FieldFlags.Editable);
 					if (info != null) {
-						info.SetValue(node.LinkedMirror,kv.Value);
+						info.SetValue(node.LinkedMirror,Convert.ChangeType(kv.Value,info.FieldType));
 					}
 				}
 			}
 			// Links are copied in a second pass because the target's mirror must exist first. A
-			// link to a node outside the part has no mirror and is skipped.
+			// link to a node outside the part goes to that node's own record.
 			foreach (var node in graphPart.Nodes){
 				// Copy node links.
 				foreach (var kv in node.Links) {
