@@ -1974,7 +1974,7 @@ namespace Quest.Graph2D.Gui
 
         protected override bool ProcessCmdKey(ref Message msg, Keys keyData)
         {
-            if (ProcessKey(keyData, false) == true) { return true; }
+            if (ProcessKey(keyData, true) == true) { return true; }
             return base.ProcessCmdKey(ref msg, keyData);
         }
 
@@ -2033,12 +2033,13 @@ namespace Quest.Graph2D.Gui
                 // don't let scrollbar flicker on sensitive methods when bar limits stay the same
                 if (bar.Minimum != minValue || bar.Maximum != maxValue || bar.Value != value)
                 {
-                    // parameter ordering is important to avoid exceptions while intermediately setting values
+                    // parameter ordering is important to avoid exceptions while intermediately setting values;
+                    // Value comes last, as Mono's ScrollBar moves Value to Minimum when the limits change
                     bar.Minimum = Int32.MinValue;
                     bar.Maximum = Int32.MaxValue;
-                    bar.Value = value;
                     bar.Minimum = minValue;
                     bar.Maximum = maxValue;
+                    bar.Value = value;
                 }
 
                 if (bar.Enabled == false)
