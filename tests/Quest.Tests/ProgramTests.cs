@@ -194,6 +194,8 @@ namespace Quest.Tests
 			var document = new XmlDocument();
 			document.Load(svg);
 			Assert.Equal(new[] { "Ada", "Bob", "Cid" }, document.GetElementsByTagName("text").Cast<XmlNode>().Select(t => t.InnerText).Where(t => t != "Manager").OrderBy(t => t));
+			// The Manager edges end in arrows.
+			Assert.Equal(2, document.SelectNodes("//*[local-name()='line'][@marker-end]").Count);
 			// The graph is back where it was.
 			Assert.Equal(bounds, view.Graph.Bounds);
 		}

@@ -1,6 +1,7 @@
 // Stands in for SvgNet.SvgGdi.SvgGraphics of the SvgNet library: the graph's drawing calls made
 // into SVG elements (line, rect, ellipse, text), written to a file on Dispose.
 using System;
+using System.Collections.Generic;
 using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.Drawing.Text;
@@ -25,6 +26,8 @@ namespace SvgNet.SvgGdi
 			TextRenderingHint = TextRenderingHint.SystemDefault };
 		// The extent of everything drawn, which becomes the picture's size.
 		private float _width, _height;
+		// The arrowhead markers written so far, by id.
+		private HashSet<string> _markers = new HashSet<string>();
 
 		public SvgGraphics(string fileName)
 		{
@@ -113,9 +116,32 @@ namespace SvgNet.SvgGdi
 			return result;
 		}
 
+		/// <summary>
+		/// A pen with an arrow at its end gets a triangle marker of its colour, written once.
+		/// </summary>
+		private string EndMarker(Pen pen)
+		{
+			if (pen.EndCap != LineCap.Custom && pen.EndCap != LineCap.ArrowAnchor)
+				return null;
+			string id = "arrow" + ToSvg(pen.Color).Substring(1);
+			if (_markers.Add(id))
+			{
+				XmlElement marker = _document.CreateElement("marker", SvgNamespace);
+				foreach (string[] a in new[] { new[] { "id", id }, new[] { "viewBox", "0 0 10 10" }, new[] { "refX", "10" },
+					new[] { "refY", "5" }, new[] { "markerWidth", "7" }, new[] { "markerHeight", "7" }, new[] { "orient", "auto" } })
+					marker.SetAttribute(a[0], a[1]);
+				XmlElement path = _document.CreateElement("path", SvgNamespace);
+				path.SetAttribute("d", "M0,0 L10,5 L0,10 z");
+				path.SetAttribute("fill", ToSvg(pen.Color));
+				marker.AppendChild(path);
+				_root.PrependChild(marker);
+			}
+			return "url(#" + id + ")";
+		}
+
 		public void DrawLine(Pen pen, int x1, int y1, int x2, int y2)
 		{
-			Add("line", Math.Max(x1, x2), Math.Max(y1, y2), Stroke(pen, "x1", x1, "y1", y1, "x2", x2, "y2", y2));
+			Add("line", Math.Max(x1, x2), Math.Max(y1, y2), Stroke(pen, "x1", x1, "y1", y1, "x2", x2, "y2", y2, "marker-end", EndMarker(pen)));
 		}
 
 		public void DrawRectangle(Pen pen, int x, int y, int width, int height)
