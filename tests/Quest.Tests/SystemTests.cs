@@ -22,19 +22,6 @@ namespace Quest.Tests
 			return folder;
 		}
 
-		/// <summary>
-		/// The framework's own System.IO.Compression.ZipFile shares the name, so src's ZipFile is
-		/// reached by reflection: Zip(name, args) calls its static method or, for ".ctor", its constructor.
-		/// </summary>
-		static object Zip(string name, params object[] args)
-		{
-			var type = typeof(NullFile).Assembly.GetType("System.IO.Compression.ZipFile");
-			var types = Array.ConvertAll(args, a => a.GetType());
-			if (name == ".ctor")
-				return type.GetConstructor(types).Invoke(args);
-			return type.GetMethod(name, types).Invoke(null, args);
-		}
-
 		[Fact]
 		public void S1_ZipFileWorkingFolderRoundTripAndExtractCreate()
 		{
@@ -42,15 +29,15 @@ namespace Quest.Tests
 			try
 			{
 				var archive = Path.Combine(folder, "data.zip");
-				using (var zip = (ICompressedFile)Zip(".ctor", archive))
+				using (var zip = new ZipFile(archive))
 				{
 					File.WriteAllText(zip.CreateFile("Table.csv"), "a,b");
 					File.WriteAllText(zip.CreateFile(Path.Combine("sub", "note.txt")), "hi");
 				}
-				Assert.True((bool)Zip("IsValid", archive));
+				Assert.True(ZipFile.IsValid(archive));
 
 				string workFolder;
-				using (var zip = (ICompressedFile)Zip(".ctor", archive, FileMode.Open, FileAccess.Read))
+				using (var zip = new ZipFile(archive, FileMode.Open, FileAccess.Read))
 				{
 					workFolder = zip.Folder;
 					Assert.Equal("a,b", File.ReadAllText(zip.CompressedNameToTemporaryName("Table.csv")));
@@ -60,14 +47,14 @@ namespace Quest.Tests
 
 				var target = Path.Combine(folder, "out");
 				Directory.CreateDirectory(target);
-				Zip("Extract", archive, target);
+				ZipFile.Extract(archive, target);
 				Assert.Equal("hi", File.ReadAllText(Path.Combine(target, "sub", "note.txt")));
 
 				var copy = Path.Combine(folder, "copy.zip");
-				Zip("Create", copy, target);
+				ZipFile.Create(copy, target);
 				using (var zip = new NullFile())
 				{
-					Zip("Extract", copy, zip.Folder);
+					ZipFile.Extract(copy, zip.Folder);
 					Assert.Equal("a,b", File.ReadAllText(zip.CompressedNameToTemporaryName("Table.csv")));
 				}
 			}
@@ -84,7 +71,7 @@ namespace Quest.Tests
 			try
 			{
 				var archive = Path.Combine(folder, "data.zip");
-				using (var zip = (ICompressedFile)Zip(".ctor", archive))
+				using (var zip = new ZipFile(archive))
 				{
 					File.WriteAllText(zip.CreateFile("Data.txt"), "upper");
 					var clash = zip.CreateFile("data.txt");
@@ -92,7 +79,7 @@ namespace Quest.Tests
 					Assert.Equal("data.txt", zip.TemporaryNameToCompressedName(clash));
 					File.WriteAllText(clash, "lower");
 				}
-				using (var zip = (ICompressedFile)Zip(".ctor", archive, FileMode.Open, FileAccess.Read))
+				using (var zip = new ZipFile(archive, FileMode.Open, FileAccess.Read))
 					Assert.Equal("lower", File.ReadAllText(zip.CompressedNameToTemporaryName("data.txt")));
 
 				var evil = Path.Combine(folder, "evil.zip");
@@ -105,7 +92,7 @@ namespace Quest.Tests
 				}
 				var target = Path.Combine(folder, "out");
 				Directory.CreateDirectory(target);
-				Zip("Extract", evil, target);
+				ZipFile.Extract(evil, target);
 				Assert.True(File.Exists(Path.Combine(target, "kept.txt")));
 				Assert.False(File.Exists(Path.Combine(folder, "escaped.txt")));
 			}
