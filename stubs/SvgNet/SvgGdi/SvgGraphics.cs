@@ -57,15 +57,23 @@ namespace SvgNet.SvgGdi
 		}
 
 		/// <summary>
-		/// Appends an element with the given attribute name/value pairs (null values left out),
-		/// growing the picture to reach right and bottom.
+		/// An element with the given attribute name/value pairs (null values left out).
 		/// </summary>
-		private XmlElement Add(string name, float right, float bottom, params object[] attributes)
+		private XmlElement Element(string name, params object[] attributes)
 		{
 			XmlElement element = _document.CreateElement(name, SvgNamespace);
 			for (int i = 0; i < attributes.Length; i += 2)
 				if (attributes[i + 1] != null)
 					element.SetAttribute((string)attributes[i], Convert.ToString(attributes[i + 1], CultureInfo.InvariantCulture));
+			return element;
+		}
+
+		/// <summary>
+		/// Appends an element, growing the picture to reach right and bottom.
+		/// </summary>
+		private XmlElement Add(string name, float right, float bottom, params object[] attributes)
+		{
+			XmlElement element = Element(name, attributes);
 			_root.AppendChild(element);
 			_width = Math.Max(_width, right);
 			_height = Math.Max(_height, bottom);
@@ -126,14 +134,9 @@ namespace SvgNet.SvgGdi
 			string id = "arrow" + ToSvg(pen.Color).Substring(1);
 			if (_markers.Add(id))
 			{
-				XmlElement marker = _document.CreateElement("marker", SvgNamespace);
-				foreach (string[] a in new[] { new[] { "id", id }, new[] { "viewBox", "0 0 10 10" }, new[] { "refX", "10" },
-					new[] { "refY", "5" }, new[] { "markerWidth", "7" }, new[] { "markerHeight", "7" }, new[] { "orient", "auto" } })
-					marker.SetAttribute(a[0], a[1]);
-				XmlElement path = _document.CreateElement("path", SvgNamespace);
-				path.SetAttribute("d", "M0,0 L10,5 L0,10 z");
-				path.SetAttribute("fill", ToSvg(pen.Color));
-				marker.AppendChild(path);
+				XmlElement marker = Element("marker", "id", id, "viewBox", "0 0 10 10", "refX", 10, "refY", 5,
+					"markerWidth", 7, "markerHeight", 7, "orient", "auto");
+				marker.AppendChild(Element("path", "d", "M0,0 L10,5 L0,10 z", "fill", ToSvg(pen.Color)));
 				_root.PrependChild(marker);
 			}
 			return "url(#" + id + ")";
