@@ -73,16 +73,6 @@ namespace Quest.Graph2D
 		public int Relax()
 		{
 			List<Node> nodes = new List<Node>(Graph.Nodes);
-			Dictionary<Node, List<Node>> neighbours = new Dictionary<Node, List<Node>>();
-			foreach (Node node in nodes)
-				neighbours[node] = new List<Node>();
-			foreach (Edge edge in Graph.Edges)
-				if (edge.From != edge.To && neighbours.ContainsKey(edge.From) && neighbours.ContainsKey(edge.To))
-				{
-					neighbours[edge.From].Add(edge.To);
-					neighbours[edge.To].Add(edge.From);
-				}
-
 			int moved = 0;
 			for (int i = 0; i < nodes.Count; i++)
 			{
@@ -92,7 +82,8 @@ namespace Quest.Graph2D
 					node.Momentum = new PointF(0, 0);
 					continue;
 				}
-				foreach (Node neighbour in neighbours[node])
+				INodeList neighbours = Graph.NeighboursOf(node);
+				foreach (Node neighbour in neighbours)
 					neighbour.Mark = true;
 				PointF force;
 				float energy = Energy(nodes, i, node.Position, out force);
@@ -111,7 +102,7 @@ namespace Quest.Graph2D
 					}
 					step = new PointF(step.X / 2, step.Y / 2);
 				}
-				foreach (Node neighbour in neighbours[node])
+				foreach (Node neighbour in neighbours)
 					neighbour.Mark = false;
 			}
 			if (moved > 0)
