@@ -57,7 +57,9 @@ namespace Quest.Tests
 			Assert.Equal(new[] { "UpFolder ", "Folder sub", "File f.txt" }, list.Select(e => e.Kind + " " + e.Name));
 			Assert.Equal(5, list[2].Size);
 			Assert.Equal("12345", File.ReadAllText(list[2].FullName));
-			Assert.All(new NativeFileSystem().CreateList(""), e => Assert.Equal(EntryKind.Folder, e.Kind));
+			var drives = new NativeFileSystem().CreateList("");
+			Assert.All(drives, e => Assert.Equal(EntryKind.Folder, e.Kind));
+			Assert.Contains(new NativeFileSystem().CreateList(drives[0].FullName), e => e.Kind == EntryKind.Folder);
 		}
 
 		[Fact]

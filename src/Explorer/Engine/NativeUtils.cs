@@ -92,9 +92,9 @@ namespace Explorer.Engine
         {
             if (string.IsNullOrEmpty(folder))
                 return CreateList();
-            // Ensures a trailing backslash so the up-folder's Path and DirectoryInfo both see the
-            // folder itself.
-            if (!folder.EndsWith(@"\"))
+            // Ensures a trailing backslash (a trailing "/", as in Mono's root, stays) so the
+            // up-folder's Path and DirectoryInfo both see the folder itself.
+            if (!folder.EndsWith(@"\") && !folder.EndsWith("/"))
                 folder = folder + @"\";
             Entries entries = new Entries();
 
