@@ -16,6 +16,8 @@ namespace Quest.Tests
 			public Person Manager;
 			public Team Team;
 			public IAtom Friend;
+			public static int Made;
+			public static string Unit { get; set; }
 		}
 
 		public class Team : Atom

@@ -196,12 +196,14 @@ namespace Quest.Tests
 		[Fact]
 		public void W4_IdleTaskRunsOnceAndNotAfterDispose()
 		{
-			int runs = 0, dropped = 0;
-			IdleTask.New(() => runs++);
+			int runs = 0, dropped = 0, queued = 0;
+			IdleTask.New(() => { runs++; IdleTask.New(() => queued++); });
 			IdleTask.New(() => dropped++).Dispose();
 			Application.RaiseIdle(EventArgs.Empty);
+			Assert.Equal(0, queued);
 			Application.RaiseIdle(EventArgs.Empty);
 			Assert.Equal(1, runs);
+			Assert.Equal(1, queued);
 			Assert.Equal(0, dropped);
 		}
 
@@ -254,6 +256,8 @@ namespace Quest.Tests
 			{
 				Assert.True(CloseButton.GetEnabled(other));
 				using (new LockUpdate(other)) { }
+				using (var list = new ListView())
+					ListViewHelper.ResetTopItem(list);
 			}
 		}
 	}

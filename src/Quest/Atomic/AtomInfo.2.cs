@@ -167,8 +167,8 @@ namespace Quest.Atomic {
 				var fields = factory.GetFields();
 				if(fields!=null){
 					foreach(var field in fields){
-						// Constants, readonly fields and [NonSerialized] fields are skipped.
-						if(field.IsPublic && !field.IsLiteral && !field.IsInitOnly && !field.IsNotSerialized){
+						// Static fields, constants, readonly fields and [NonSerialized] fields are skipped.
+						if(field.IsPublic && !field.IsStatic && !field.IsLiteral && !field.IsInitOnly && !field.IsNotSerialized){
 							var info = new AtomFieldInfo(index,field);
 							if(IsAcceptable(info,flags,names)){
 								temp.Add(info);
@@ -184,8 +184,8 @@ namespace Quest.Atomic {
 				var properties = factory.GetProperties();
 				if(properties!=null){
 					foreach(var property in properties){
-						// Only properties that can be both read and written count as fields.
-						if(property.CanRead && property.CanWrite){
+						// Only non-static properties that can be both read and written count as fields.
+						if(property.CanRead && property.CanWrite && !property.GetGetMethod(true).IsStatic){
 							var info = new AtomFieldInfo(index,property);
 							if(IsAcceptable(info,flags,names)){
 								temp.Add(info);

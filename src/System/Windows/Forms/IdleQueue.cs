@@ -25,11 +25,12 @@ namespace System.Windows.Forms
 		}
 
 		/// <summary>
-		/// A disposed task has left its entry without a Task and is skipped.
+		/// A disposed task has left its entry without a Task and is skipped. Only the entries
+		/// queued before this Idle event run; tasks they add wait for the next one.
 		/// </summary>
 		private void HandleIdle(object sender, EventArgs e)
 		{
-			while (entries.Count > 0)
+			for (int count = entries.Count; count > 0; count--)
 			{
 				QueueEntry entry = (QueueEntry)entries.Dequeue();
 				if (entry.Task != null)

@@ -96,6 +96,9 @@ namespace System.Windows.Forms {
     /// </summary>
     /// <param name="owner">List view to refresh</param>
     public static void ResetTopItem(ListView owner) {
+      if (EnvironmentHelper.EnvironmentSupports(EnvironmentFeature.WindowsNativeLibraries))
+        SetWindowPos(owner.Handle, IntPtr.Zero, 0, 0, 0, 0,
+          SWP_NOMOVE | SWP_NOSIZE | SWP_NOZORDER | SWP_NOACTIVATE | SWP_FRAMECHANGED);
     }
   }
 }
