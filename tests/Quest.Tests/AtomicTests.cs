@@ -80,6 +80,16 @@ namespace Quest.Tests
 		}
 
 		[Fact]
+		public void D1_DeleteInCollectionWithoutBinderRemovesItem()
+		{
+			var people = new AtomCollection(typeof(Person));
+			IAtom a = people.New(), b = people.New();
+			a.Delete();
+			Assert.Equal(new[] { b }, people);
+			Assert.Equal(1, b.ID);
+		}
+
+		[Fact]
 		public void D2_SaveLoadRoundTripThroughZipKeepsValuesAndLinks()
 		{
 			var zip = Path.Combine(dir, "data.zip");

@@ -237,6 +237,40 @@ namespace Quest.Tests
 		}
 
 		[Fact]
+		public void G6_PasteKeepsLinksBetweenCopiesThatPointAtEachOther()
+		{
+			using (var db = new Db())
+			{
+				Person ann = NewPerson(db, "Ann"), bob = NewPerson(db, "Bob");
+				ann.Manager = bob;
+				bob.Manager = ann;
+				var builder = Build(db);
+				var graph = builder.Graph;
+				var part = ClipboardHelper.Convert(db, graph, List(graph[ann], graph[bob]));
+				builder.Add(Point.Empty, part, db);
+				Assert.Equal(4, graph.Edges.Count);
+			}
+		}
+
+		[Fact]
+		public void G1_LabelsOfRecordsLinkedInACycleThroughNameFieldsEnd()
+		{
+			using (var db = new Db())
+			{
+				Person ann = NewPerson(db, "Ann"), bob = NewPerson(db, "Bob");
+				ann.Manager = bob;
+				bob.Manager = ann;
+				var builder = new Builder();
+				var template = builder[db.People.Factory];
+				template.FieldNames = new[] { "Name", "Manager" };
+				builder[db.People.Factory] = template;
+				builder.Add(db);
+				Assert.Equal("Ann\n+Bob", builder.Graph[ann].Label);
+				Assert.Equal("Bob\n+Ann", builder.Graph[bob].Label);
+			}
+		}
+
+		[Fact]
 		public void G6_PasteAfterCutRelinksNeighboursOnlyInEmptyFields()
 		{
 			using (var db = new Db())

@@ -245,7 +245,8 @@ namespace Quest.Atomic
 			{
 				// Every other binder collection gets the same call so their links to the item are
 				// cleared too; with item.Owner not equal to them they only unlink and do not
-				// remove anything.
+				// remove anything. A collection without a binder has no others to reach.
+				if (_binder != null)
 				foreach (IInternalAtomCollection collection in _binder)
 				{
 					// Avoid to call this function recursively against the same collection

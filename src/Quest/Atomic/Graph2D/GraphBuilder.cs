@@ -405,19 +405,25 @@ namespace Quest.Atomic.Graph2D {
 					}
 				}
 			}
-			foreach (var node in graphPart.Nodes){
-				// Assumes a template exists for every pasted factory, since Add returns null
-				// otherwise.
-				var w = this.Add(node.LinkedMirror);
-				if (node.Position != null) {
-					// Example: zero (100,50) plus a stored position of (20,30) places the node at
-					// (120,80). A node with no stored position goes to zero itself.
-					w.Position = new Point(zero.X + node.Position.Value.X, zero.Y + node.Position.Value.Y);
-				} else {
-					w.Position = new Point(zero.X, zero.Y);
+			// In a batch, so an edge to a copy added later in the list is made once that copy exists.
+			this.BeginUpdate();
+			try {
+				foreach (var node in graphPart.Nodes){
+					// Assumes a template exists for every pasted factory, since Add returns null
+					// otherwise.
+					var w = this.Add(node.LinkedMirror);
+					if (node.Position != null) {
+						// Example: zero (100,50) plus a stored position of (20,30) places the node at
+						// (120,80). A node with no stored position goes to zero itself.
+						w.Position = new Point(zero.X + node.Position.Value.X, zero.Y + node.Position.Value.Y);
+					} else {
+						w.Position = new Point(zero.X, zero.Y);
+					}
+					w.Pin = node.Pin;
+					newOnly.Add(w);
 				}
-				w.Pin = node.Pin;
-				newOnly.Add(w);
+			} finally {
+				this.EndUpdate();
 			}
 			foreach (var node in graphPart.Neighbours){
 				// Copy node links.

@@ -34,6 +34,9 @@ namespace Quest.Atomic.Graph2D
 
         private FieldTemplates _fieldTemplates;    // description of fields
 
+        [ThreadStatic]
+        private static HashSet<IAtom> _naming;    // records whose labels are being built
+
         public NodeTemplate() { }
 
         [Obsolete]
@@ -154,8 +157,8 @@ namespace Quest.Atomic.Graph2D
             for (int i = 0; i < _nameFieldInfo.Length; i++)
             {
                 // A linked record is labelled by its own type's template, so the label nests
-                // recursively. If records link to each other in a cycle through name fields, this
-                // recursion does not end.
+                // recursively. A record whose label is being built further up is left out, so the
+                // labels of records that link to each other in a cycle through name fields end.
                 object value = _nameFieldInfo[i].GetValue(item);
                 string temp = "";
                 if (value != null)
@@ -166,7 +169,13 @@ namespace Quest.Atomic.Graph2D
                         NodeTemplate linkTemplate = this.Builder[linkValue.GetFactory()];
                         if (linkTemplate != null)
                         {
-                            temp = linkTemplate.NodeName(linkValue);
+                            if (_naming == null) _naming = new HashSet<IAtom>();
+                            if (linkValue != item && !_naming.Contains(linkValue))
+                            {
+                                _naming.Add(item);
+                                try { temp = linkTemplate.NodeName(linkValue); }
+                                finally { _naming.Remove(item); }
+                            }
                         }
                         else
                         {
