@@ -88,6 +88,9 @@ namespace NUnit
 			{
 				throw new Exception("Debug support missing");
 			}
+			// An earlier bench's listener is closed with its log file before it is dropped.
+			foreach (TraceListener listener in Debug.Listeners)
+				if (listener is TestListener) listener.Close();
 			Debug.Listeners.Clear();
 			Debug.AutoFlush = true;
 			guard = new TestListener(logFileName);

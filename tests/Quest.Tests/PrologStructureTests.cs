@@ -130,6 +130,8 @@ namespace Quest.Tests
 			c.WriteTo(copy);
 			Assert.Equal(new[] { 1, 3 }, copy.Nodes.Select(n => n.Id));
 			Assert.Single(copy.Edges);
+			c.Add(NewNode(g, 0, 0));
+			Assert.Equal(new[] { 1, 3, 4 }, c.Nodes.Select(n => n.Id));
 			c.Close();
 			Assert.Empty(c.Nodes);
 			Assert.Single(copy.Edges);
@@ -220,6 +222,18 @@ namespace Quest.Tests
 			Assert.Equal("false", (string)edgeLabel.Attribute("hasBackgroundColor"));
 			Assert.Equal("#000000", (string)edgeLabel.Attribute("backgroundColor"));
 			Assert.Equal("true", (string)edgeLabel.Attribute("visible"));
+		}
+
+		[Fact]
+		public void T2_TheSameGraphExportsTwice()
+		{
+			var header = new GraphHeader(new Graph());
+			header.Metadata.Add("Author", "me");
+			for (int i = 0; i < 2; i++)
+			{
+				var doc = WriteGraph((writer, g) => writer.Open(header));
+				Assert.Equal("me", doc.Root.Element(G + "graph").Element(G + "data").Value);
+			}
 		}
 
 		[Fact]

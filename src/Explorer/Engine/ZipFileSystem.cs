@@ -88,8 +88,8 @@ namespace Explorer.Engine
             {
                 string entryName = CleanZipName(_base[i].Name);
                 // Files are filed under their folder node, or under the root when they have no
-                // slash; the leaf id is the archive entry index.
-                if (!entryName.EndsWith("/"))
+                // slash; the leaf id is the archive entry index. Entries not counted above are skipped.
+                if (!String.IsNullOrEmpty(entryName) && !entryName.EndsWith("/"))
                 {
                     int j = entryName.LastIndexOf("/");
                     if (j >= 0)

@@ -112,9 +112,8 @@ namespace Structure.Graph2D.GraphML
         }
 
         /// <summary>
-        /// The id lives on the descriptor, which belongs to the graph, and is never cleared.
-        /// Tagging the same descriptor a second time, for example by opening another Writer on the
-        /// same descriptors, throws.
+        /// The id lives on the descriptor, which belongs to the graph, until the next DoOpen clears
+        /// it. Tagging the same descriptor a second time in one DoOpen throws.
         /// </summary>
         private void SetDescriptorId(MetadataItemDescriptor descriptor, string descriptorId)
         {
@@ -153,6 +152,11 @@ namespace Structure.Graph2D.GraphML
             base.DoOpen(header);
 
             var metadataDescriptors = header.Metadata.MetadataDescriptors;
+            // Ids left by an earlier export of the same graph are dropped, so it can be written again.
+            foreach (MetadataItemDescriptor d in metadataDescriptors)
+            {
+                d.WriterTag = null;
+            }
 
             // The ids d0 and d2 are also written as literals in DoWrite(Node) and DoWrite(Edge).
             // Renaming a key here means changing them there too.

@@ -169,6 +169,7 @@ namespace Structure.Graph2D.IO
 
         private List<Node> _nodes = new List<Node>();
         private List<Edge> _edges = new List<Edge>();
+        private int _nodesWritten;
 
         public Container()
         {
@@ -179,6 +180,7 @@ namespace Structure.Graph2D.IO
         {
             _nodes.Clear();
             _edges.Clear();
+            _nodesWritten = 0;
         }
         /// <summary>
         /// Contents are cleared on close.
@@ -194,10 +196,12 @@ namespace Structure.Graph2D.IO
         }
         protected override void DoWrite(Node item)
         {
-            // Id 0 means unassigned and becomes the count plus one; for example, the third node
-            // added gets 3. Explicit Ids are not compared with these.
+            // Id 0 means unassigned and becomes the number of nodes written so far; for example,
+            // the third node added gets 3, even when an earlier one was removed. Explicit Ids are
+            // not compared with these.
+            _nodesWritten++;
             if(item.Id==0)
-                item.Id = _nodes.Count + 1;
+                item.Id = _nodesWritten;
             _nodes.Add(item);
         }
 

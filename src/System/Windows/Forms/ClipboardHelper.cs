@@ -47,7 +47,7 @@ namespace System.Windows.Forms
 				if (!clipHandle.Equals(new IntPtr(0)))
 				{
 					// If opening or emptying the clipboard fails, the copied handle is not passed
-					// to the clipboard.
+					// to the clipboard, and it is deleted here.
 					if (OpenClipboard(hWnd))
 					{
 						if (EmptyClipboard())
@@ -55,9 +55,11 @@ namespace System.Windows.Forms
 							// 14 is CF_ENHMETAFILE. Success is judged by the returned handle
 							// matching the one passed in.
 							result = (SetClipboardData(14, clipHandle).Equals(clipHandle));
-							CloseClipboard();
 						}
+						CloseClipboard();
 					}
+					if (!result)
+						DeleteEnhMetaFile(clipHandle);
 				}
 				DeleteEnhMetaFile(handle);
 			}

@@ -67,6 +67,16 @@ namespace System.Windows.Forms
 			{
 				_owner = owner;
 				_owner.SizeChanged += new EventHandler(HandleSizeChanged);
+				_owner.Disposed += new EventHandler(HandleDisposed);
+			}
+
+			/// <summary>
+			/// A form disposed while still disabled is forgotten, so the set does not keep it.
+			/// </summary>
+			private void HandleDisposed(Object sender, EventArgs e)
+			{
+				Close();
+				_disablers.Remove(_owner);
 			}
 			
 			private Form _owner;
@@ -83,6 +93,7 @@ namespace System.Windows.Forms
 			public void Close()
 			{
 				_owner.SizeChanged -= new EventHandler(HandleSizeChanged);
+				_owner.Disposed -= new EventHandler(HandleDisposed);
 			}
 		}
 	}
