@@ -20,6 +20,14 @@ namespace Quest.Tests
 			public override string ID { get { return _id; } }
 		}
 
+		[Serializable]
+		class Stranger
+		{
+			public static int Read;
+			[System.Runtime.Serialization.OnDeserialized]
+			void Counted(System.Runtime.Serialization.StreamingContext context) { Read++; }
+		}
+
 		/// <summary>
 		/// A graph of nodes named by the given labels, at the given positions, calibrated on a bitmap.
 		/// </summary>
@@ -133,6 +141,14 @@ namespace Quest.Tests
 				Assert.Equal(new Point(10, 20), N(kept, "Ann").Position);
 				Assert.Equal(new Point(1, 1), N(kept, "Bob").Position);
 				Assert.True(N(kept, "Bob").Pin);
+
+				// A file that holds another type besides the layout's own is not read.
+				GraphLayout layout = graph.Layout;
+				layout.Nodes.Add(new Stranger());
+				using (var stream = File.Create(file))
+					new System.Runtime.Serialization.Formatters.Binary.BinaryFormatter().Serialize(stream, layout);
+				kept.LoadLayout(file);
+				Assert.Equal(0, Stranger.Read);
 			}
 			finally
 			{

@@ -25,7 +25,15 @@ namespace Quest.Graph2D
 				else if(typeName.EndsWith(".GraphLayout+NodeLayout"))
 					return typeof(GraphLayout.NodeLayout);
 
-				return Type.GetType(string.Format("{0}, {1}", typeName, assemblyName));
+				// Besides these a saved layout holds only the ArrayList of its nodes and their
+				// Points; any other type is refused.
+				else if(typeName == typeof(ArrayList).FullName)
+					return typeof(ArrayList);
+
+				else if(typeName == typeof(Point).FullName)
+					return typeof(Point);
+
+				throw new System.Runtime.Serialization.SerializationException(typeName);
 			}
 		} // GraphLayoutBinder
 
