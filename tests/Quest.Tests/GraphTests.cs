@@ -88,6 +88,21 @@ namespace Quest.Tests
 		}
 
 		[Fact]
+		public void P2_ViewWithoutGraphTakesSmoothingZoomKeysWheelAndDoubleClick()
+		{
+			using (var view = new Quest.Graph2D.Gui.View { Size = new Size(200, 100), SmoothingMode = SmoothingMode.AntiAlias })
+			{
+				Action<string, object> call = (name, args) => typeof(Quest.Graph2D.Gui.View)
+					.GetMethod(name, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).Invoke(view, new[] { args });
+				call("OnKeyPress", new System.Windows.Forms.KeyPressEventArgs('-'));
+				call("OnKeyPress", new System.Windows.Forms.KeyPressEventArgs('+'));
+				call("OnMouseWheel", new System.Windows.Forms.MouseEventArgs(System.Windows.Forms.MouseButtons.None, 0, 50, 50, -120));
+				call("OnDoubleClick", EventArgs.Empty);
+				Assert.Equal(1f, view.Position.Zoom);
+			}
+		}
+
+		[Fact]
 		public void G2_HitTestSelectAndNeighbours()
 		{
 			var graph = MakeGraph("Ann", new Point(-300, -200), "Bob", new Point(-295, -198), "Cid", new Point(200, 150), "Dora", new Point(400, 150));

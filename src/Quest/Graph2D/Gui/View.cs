@@ -1746,6 +1746,7 @@ namespace Quest.Graph2D.Gui
 
         private void ZoomIn(bool marginal)
         {
+            if (Connector.Graph == null) { return; }
             if (marginal) { Zoom = 1; }
             else { Zoom = Zoom * ZoomFactor; }
         }
@@ -1773,6 +1774,7 @@ namespace Quest.Graph2D.Gui
 
         private void ZoomOut(bool marginal)
         {
+            if (Connector.Graph == null) { return; }
             ZoomOut(marginal, Connector.Graph.Bounds);
         }
 
@@ -1830,6 +1832,8 @@ namespace Quest.Graph2D.Gui
 
         protected override void OnMouseWheel(MouseEventArgs e)
         {
+            if (Connector.Graph == null) { return; }
+
             Point pt = new Point(e.X, e.Y);
 
             if (ViewportBounds.Contains(pt) && MoveMode == MouseMoveMode.None)
@@ -2097,7 +2101,7 @@ namespace Quest.Graph2D.Gui
         {
             get
             {
-                return _connector.GraphCenter;
+                return Connector.GraphCenter;
             }
             set
             {
@@ -2200,7 +2204,7 @@ namespace Quest.Graph2D.Gui
         {
             get
             {
-                return _connector.Zoom;
+                return Connector.Zoom;
             }
             set
             {

@@ -258,8 +258,9 @@ namespace Quest.Graph2D.Gui
 			}
 			
 			// Unowned changes are forwarded even during an update, so the lower connector may
-			// notify before this one does.
-			if (upperSource != ViewConnectorOwnership.None)
+			// notify before this one does; with no lower connector nobody owns them and they
+			// are dropped.
+			if (upperSource != ViewConnectorOwnership.None && Connector != null)
 			{
 				// The lower connector's own ownership is the filter, so each level keeps what it
 				// owns and forwards the rest further down.
