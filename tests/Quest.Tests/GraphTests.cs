@@ -128,6 +128,11 @@ namespace Quest.Tests
 			// Filtering by text ignores case and keeps z-order: "a" finds Dora and Ann (in front).
 			Assert.Equal(new[] { dora, ann }, graph.Nodes.Select("a"));
 			Assert.Equal(new[] { cid }, graph.NeighboursOf(graph.Nodes.Select("a")));
+
+			// A node taken out of the graph is not brought back to the front.
+			graph.Nodes.Remove(bob);
+			Assert.False(graph.Nodes.BringToFront(bob));
+			Assert.Equal(new[] { cid, dora, ann }, graph.Nodes);
 		}
 
 		[Fact]

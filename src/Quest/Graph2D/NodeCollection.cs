@@ -155,9 +155,10 @@ namespace Quest.Graph2D
             if (updateLevel == 0)
             {
                 int itemCount = Count - 1;
-                // A node already at the end needs no move and returns false. Example: with Count
-                // 5, item.Index 1 moves nodes 2..4 down to 1..3, and the item goes to slot 4.
-                if (item != null && item.Index != itemCount)
+                // A node already at the end, or no longer in the collection, needs no move and
+                // returns false. Example: with Count 5, item.Index 1 moves nodes 2..4 down to
+                // 1..3, and the item goes to slot 4.
+                if (item != null && item.Index != NullIndex && item.Index != itemCount)
                 {
                     for (int i = item.Index + 1; i <= itemCount; i++)
                     {
