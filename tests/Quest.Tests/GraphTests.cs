@@ -85,6 +85,7 @@ namespace Quest.Tests
 			Assert.Equal(new Point(30 + shift.X, 10 + shift.Y), N(graph, "Pinned").Position);
 			Assert.Equal(new Point(-5, 7), graph.Shift(new Point(5, -7)));
 			Assert.Equal(new Point(35 + shift.X, 3 + shift.Y), N(graph, "Pinned").Position);
+			Assert.Equal(new Point(bounds.X + 5, bounds.Y - 7), graph.Bounds.Location);
 		}
 
 		[Fact]

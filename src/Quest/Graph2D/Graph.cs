@@ -483,6 +483,7 @@ namespace Quest.Graph2D
 				node.Position.X += shift.X;
 				node.Position.Y += shift.Y;
 			}
+			this.Invalidate();
 			return new Point(-shift.X, -shift.Y);
 		} // Shift
 		#endregion
