@@ -89,6 +89,21 @@ namespace Quest.Tests
 		}
 
 		[Fact]
+		public void G1_EdgeLayoutWithoutLineClonesAndAnEmptyWrapIsOneEmptyLine()
+		{
+			var layout = (EdgeLayout)new EdgeLayout(Color.Empty) { ToArrowStyle = ArrowStyle.Normal }.Clone();
+			Assert.Null(layout.LineStyle);
+			Assert.Equal(ArrowStyle.Normal, layout.ToArrowStyle);
+
+			var lines = new LabelLines<string>();
+			lines.Add("Ann", "name");
+			lines.SetRawLineDisplayValue(0, new string[0]);
+			Assert.Equal(1, lines.Count);
+			Assert.Equal("", lines.GetLine(0));
+			Assert.Equal("name", lines.GetTag(0));
+		}
+
+		[Fact]
 		public void P2_ViewWithoutGraphTakesSmoothingZoomKeysWheelAndDoubleClick()
 		{
 			using (var view = new Quest.Graph2D.Gui.View { Size = new Size(200, 100), SmoothingMode = SmoothingMode.AntiAlias })

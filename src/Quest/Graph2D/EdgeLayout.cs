@@ -55,17 +55,18 @@ namespace Quest.Graph2D
 		}
 
 		/// <summary>
-		/// Throws if LineStyle is null, because the start cap is read from the pen.
+		/// False if LineStyle is null, as then no line and no cap is drawn; otherwise the start cap
+		/// is read from the pen.
 		/// </summary>
 		public bool UseFromArrow {
 			get {
-				return UseArrow(LineStyle.StartCap);
+				return LineStyle != null && UseArrow(LineStyle.StartCap);
 			}
 		}
 
 		public bool UseToArrow {
 			get {
-				return UseArrow(LineStyle.EndCap);
+				return LineStyle != null && UseArrow(LineStyle.EndCap);
 			}
 		}
 

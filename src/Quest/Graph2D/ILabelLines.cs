@@ -175,11 +175,13 @@ namespace Quest.Graph2D
         public void SetRawLineDisplayValue(int index, IEnumerable<string> value)
         {
             List<string> displayValues;
-            // Null is treated as a single empty line.
+            // Null, like a sequence with no pieces, is treated as a single empty line.
             if (value == null)
                 displayValues = new List<string>(new[] { string.Empty });
             else
                 displayValues = new List<string>(value);
+            if (displayValues.Count == 0)
+                displayValues.Add(string.Empty);
 
             // A single piece equal to the raw value needs no display lines. This never clears
             // _displayLinesNeeded; only ResetRawLineDisplayValues does.
