@@ -177,9 +177,9 @@ namespace Quest.Graph2D
 						IntPtr hdc = dummy.GetHdc();
 						System.Drawing.Rectangle bounds = new System.Drawing.Rectangle(0, 0, imageWidth, imageHeight);
 						// The metafile takes its resolution and reference device from the handle
-						// of a 1x1 bitmap graphics; the frame bounds are in GDI-compatible units,
-						// so a width of 800 gives a frame 800 units wide.
-						System.Drawing.Image image = new System.Drawing.Imaging.Metafile(stream, hdc, bounds, System.Drawing.Imaging.MetafileFrameUnit.GdiCompatible, System.Drawing.Imaging.EmfType.EmfPlusDual);
+						// of a 1x1 bitmap graphics; the frame bounds are in pixels, like the
+						// bitmap formats, so a width of 800 gives a frame 800 pixels wide.
+						System.Drawing.Image image = new System.Drawing.Imaging.Metafile(stream, hdc, bounds, System.Drawing.Imaging.MetafileFrameUnit.Pixel, System.Drawing.Imaging.EmfType.EmfPlusDual);
 						System.Drawing.Graphics graphics = System.Drawing.Graphics.FromImage(image);
 						// The device context must be released before the dummy graphics and bitmap
 						// are disposed when the using blocks end; the metafile keeps its reference
