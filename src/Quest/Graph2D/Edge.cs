@@ -302,6 +302,8 @@ namespace Quest.Graph2D
 				}
 
 				canvas.DrawLine(linePen, fanPos0.X, fanPos0.Y, fanPos1.X, fanPos1.Y);
+				if (linePen != Layout.LineStyle)
+					linePen.Dispose();
 
 				if (drawLabel)
 				{
@@ -367,6 +369,7 @@ namespace Quest.Graph2D
 						canvas.DrawString(labelParts[i], Layout.Font, mode.DrawSelection && (From.Selected || To.Selected) ? Graph.HighlightBackBrush : Layout.TextStyle, new RectangleF(labelLeft, labelTop, labelSize.Width, LabelHeight), sf);
 						labelTop += LabelHeight;
 					}
+					sf.Dispose();
 				}
 			}
 		}

@@ -611,10 +611,12 @@ namespace Quest.Graph2D
                                 System.Drawing.Pen separatorPen = (System.Drawing.Pen)Layout.BorderStyle.Clone();
                                 separatorPen.Color = Layout.GroupSeparatorColor;
                                 canvas.DrawLine(separatorPen, r.Left, lineTop, r.Right, lineTop);
+                                separatorPen.Dispose();
                             }
                         }
                         lineTop += LabelHeight;
 					}
+					stringFormat.Dispose();
 				}
 				if (layout.BorderStyle != null)
 				{
@@ -629,7 +631,16 @@ namespace Quest.Graph2D
 						// The pin marker is a 4x4 circle inset two pixels from the top-right
 						// corner.
 						canvas.DrawEllipse(p, r.Right -1 - 2 * dim - 1, r.Top + 1 + 1, 2 * dim, 2 * dim);
+						p.Dispose();
 					}
+				}
+				if (layout != Layout)
+				{
+					// The highlight layout was made for this paint alone.
+					layout.Font?.Dispose();
+					layout.TextStyle?.Dispose();
+					layout.BackgroundStyle?.Dispose();
+					layout.BorderStyle?.Dispose();
 				}
 			}
 		}

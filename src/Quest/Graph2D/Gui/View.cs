@@ -190,7 +190,7 @@ namespace Quest.Graph2D.Gui
             {
                 get
                 {
-                    long currentTicks = _timer.ElapsedTicks;
+                    long currentTicks = _timer.Elapsed.Ticks;
 
                     // The cached estimate is reused for half a second (10,000,000 / 2 ticks)
                     // before it is recomputed.
@@ -243,7 +243,7 @@ namespace Quest.Graph2D.Gui
 
             public void Update()
             {
-                long currentTicks = _timer.ElapsedTicks;
+                long currentTicks = _timer.Elapsed.Ticks;
 
                 {
                     Samples[CurrentSample++] = currentTicks;
@@ -2449,6 +2449,9 @@ namespace Quest.Graph2D.Gui
 
                     pen.Dispose();
                 }
+
+                T.Dispose();
+                old.Dispose();
 
                 _frameCounter.Update();
                 // A completed paint is counted as a frame and clears the pending canvas update.
