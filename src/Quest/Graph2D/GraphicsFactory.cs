@@ -39,8 +39,9 @@ namespace Quest.Graph2D
 					}
 					finally
 					{
-						// Clearing the image in finally makes a second Dispose a no-op, even if
-						// the first Save threw.
+						// Disposing and clearing the image in finally makes a second Dispose a
+						// no-op, even if the first Save threw.
+						_image.Dispose();
 						_image = null;
 					}
 				}
