@@ -171,6 +171,13 @@ namespace Quest.Graph2D
 			Link(value);
 			Changed();
 		}
+
+		public override void Insert(int index, Edge value)
+		{
+			base.Insert(index, value);
+			Link(value);
+			Changed();
+		}
 		#endregion
 
 		#region List

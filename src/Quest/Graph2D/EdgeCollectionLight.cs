@@ -67,7 +67,7 @@ namespace Quest.Graph2D
 			return _items.IndexOf(item);
 		}
 
-		public void Insert(int index, Edge item)
+		public virtual void Insert(int index, Edge item)
 		{
 			_items.Insert(index, item);
 		}
