@@ -20,6 +20,14 @@ namespace Quest.Tests
 			public override string ID { get { return _id; } }
 		}
 
+		[Serializable]
+		class Stranger
+		{
+			public static int Read;
+			[System.Runtime.Serialization.OnDeserialized]
+			void Counted(System.Runtime.Serialization.StreamingContext context) { Read++; }
+		}
+
 		/// <summary>
 		/// A graph of nodes named by the given labels, at the given positions, calibrated on a bitmap.
 		/// </summary>
@@ -77,6 +85,37 @@ namespace Quest.Tests
 			Assert.Equal(new Point(30 + shift.X, 10 + shift.Y), N(graph, "Pinned").Position);
 			Assert.Equal(new Point(-5, 7), graph.Shift(new Point(5, -7)));
 			Assert.Equal(new Point(35 + shift.X, 3 + shift.Y), N(graph, "Pinned").Position);
+			Assert.Equal(new Point(bounds.X + 5, bounds.Y - 7), graph.Bounds.Location);
+		}
+
+		[Fact]
+		public void G1_EdgeLayoutWithoutLineClonesAndAnEmptyWrapIsOneEmptyLine()
+		{
+			var layout = (EdgeLayout)new EdgeLayout(Color.Empty) { ToArrowStyle = ArrowStyle.Normal }.Clone();
+			Assert.Null(layout.LineStyle);
+			Assert.Equal(ArrowStyle.Normal, layout.ToArrowStyle);
+
+			var lines = new LabelLines<string>();
+			lines.Add("Ann", "name");
+			lines.SetRawLineDisplayValue(0, new string[0]);
+			Assert.Equal(1, lines.Count);
+			Assert.Equal("", lines.GetLine(0));
+			Assert.Equal("name", lines.GetTag(0));
+		}
+
+		[Fact]
+		public void P2_ViewWithoutGraphTakesSmoothingZoomKeysWheelAndDoubleClick()
+		{
+			using (var view = new Quest.Graph2D.Gui.View { Size = new Size(200, 100), SmoothingMode = SmoothingMode.AntiAlias })
+			{
+				Action<string, object> call = (name, args) => typeof(Quest.Graph2D.Gui.View)
+					.GetMethod(name, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).Invoke(view, new[] { args });
+				call("OnKeyPress", new System.Windows.Forms.KeyPressEventArgs('-'));
+				call("OnKeyPress", new System.Windows.Forms.KeyPressEventArgs('+'));
+				call("OnMouseWheel", new System.Windows.Forms.MouseEventArgs(System.Windows.Forms.MouseButtons.None, 0, 50, 50, -120));
+				call("OnDoubleClick", EventArgs.Empty);
+				Assert.Equal(1f, view.Position.Zoom);
+			}
 		}
 
 		[Fact]
@@ -105,6 +144,11 @@ namespace Quest.Tests
 			// Filtering by text ignores case and keeps z-order: "a" finds Dora and Ann (in front).
 			Assert.Equal(new[] { dora, ann }, graph.Nodes.Select("a"));
 			Assert.Equal(new[] { cid }, graph.NeighboursOf(graph.Nodes.Select("a")));
+
+			// A node taken out of the graph is not brought back to the front.
+			graph.Nodes.Remove(bob);
+			Assert.False(graph.Nodes.BringToFront(bob));
+			Assert.Equal(new[] { cid, dora, ann }, graph.Nodes);
 		}
 
 		[Fact]
@@ -133,6 +177,14 @@ namespace Quest.Tests
 				Assert.Equal(new Point(10, 20), N(kept, "Ann").Position);
 				Assert.Equal(new Point(1, 1), N(kept, "Bob").Position);
 				Assert.True(N(kept, "Bob").Pin);
+
+				// A file that holds another type besides the layout's own is not read.
+				GraphLayout layout = graph.Layout;
+				layout.Nodes.Add(new Stranger());
+				using (var stream = File.Create(file))
+					new System.Runtime.Serialization.Formatters.Binary.BinaryFormatter().Serialize(stream, layout);
+				kept.LoadLayout(file);
+				Assert.Equal(0, Stranger.Read);
 			}
 			finally
 			{
