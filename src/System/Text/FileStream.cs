@@ -141,6 +141,10 @@ namespace System.Text
 			public NonClosingXmlTextReader(Stream stream)
 				: base(stream)
 			{
+				// Only the declaration is wanted: a document type is skipped and nothing outside
+				// the stream is loaded.
+				DtdProcessing = DtdProcessing.Ignore;
+				XmlResolver = null;
 			}
 
 			public override void Close()
