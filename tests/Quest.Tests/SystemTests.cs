@@ -103,6 +103,30 @@ namespace Quest.Tests
 		}
 
 		[Fact]
+		public void ZipFileKeepsTheOldArchiveWhenRepackingIsCancelled()
+		{
+			var folder = NewFolder();
+			try
+			{
+				var archive = Path.Combine(folder, "data.zip");
+				using (var zip = new ZipFile(archive))
+					File.WriteAllText(zip.CreateFile("Table.csv"), new string('a', 5000));
+				var before = File.ReadAllBytes(archive);
+
+				var progress = new RecordingProgress();
+				var open = new ZipFile(progress, archive);
+				progress.Cancel = true;
+				Assert.Throws<OperationCanceledException>(() => open.Dispose());
+				Assert.Equal(before, File.ReadAllBytes(archive));
+				Assert.Single(Directory.GetFiles(folder));
+			}
+			finally
+			{
+				Directory.Delete(folder, true);
+			}
+		}
+
+		[Fact]
 		public void PersistentListReusesFreedSlotsAndPostponesRemovalWhileWalked()
 		{
 			var file = Path.GetTempFileName();

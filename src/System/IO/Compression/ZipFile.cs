@@ -646,6 +646,9 @@ namespace System.IO.Compression
         private static void InternalCreate(string archiveFile, IFileFeeder feeder, IProgress observer)
         {
             string fullName = Path.GetFullPath(archiveFile);
+            // The archive is written beside the old one under a temporary name and replaces it only
+            // when complete, so a cancelled or failed run leaves the old archive as it was.
+            string temporaryName = Path.Combine(Path.GetDirectoryName(fullName), Path.GetRandomFileName());
             string[] files = feeder.GetFiles();
             bool isObserver = observer != null;
             ulong progress = 0;
@@ -660,7 +663,7 @@ namespace System.IO.Compression
             }	
             try
             {
-                using (ZipOutputStream newFile = new ZipOutputStream(File.Create(fullName)))
+                using (ZipOutputStream newFile = new ZipOutputStream(File.Create(temporaryName)))
                 {
                     newFile.SetLevel(9); // 0 means store only - 1 means fastest compression - 9 means best compression 
                     // Zip64 is off, so entries and archives must stay within the classic zip size
@@ -762,9 +765,12 @@ namespace System.IO.Compression
                     newFile.Finish();
                     newFile.Close();
                 }
+                File.Delete(fullName);
+                File.Move(temporaryName, fullName);
             }
             finally
             {
+                File.Delete(temporaryName);
                 if (isObserver)
                     observer.Close();
             }
