@@ -103,14 +103,16 @@ namespace Quest.Tests
 		}
 
 		[Fact]
-		public void ZipFileKeepsTheOldArchiveWhenRepackingIsCancelled()
+		public void ZipFileKeepsTheOldArchiveWhenRepackingIsCancelledOrExtractionFails()
 		{
 			var folder = NewFolder();
 			try
 			{
 				var archive = Path.Combine(folder, "data.zip");
+				var data = new byte[4000];
+				new Random(1).NextBytes(data);
 				using (var zip = new ZipFile(archive))
-					File.WriteAllText(zip.CreateFile("Table.csv"), new string('a', 5000));
+					File.WriteAllText(zip.CreateFile("Table.csv"), Convert.ToBase64String(data));
 				var before = File.ReadAllBytes(archive);
 
 				var progress = new RecordingProgress();
@@ -119,6 +121,11 @@ namespace Quest.Tests
 				Assert.Throws<OperationCanceledException>(() => open.Dispose());
 				Assert.Equal(before, File.ReadAllBytes(archive));
 				Assert.Single(Directory.GetFiles(folder));
+
+				// An archive cut short fails to open instead of being repacked without its data.
+				using (var stream = File.OpenWrite(archive))
+					stream.SetLength(stream.Length / 2);
+				Assert.Throws<FileNotFoundException>(() => new ZipFile(archive));
 			}
 			finally
 			{

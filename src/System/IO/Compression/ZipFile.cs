@@ -252,14 +252,15 @@ namespace System.IO.Compression
             {
                 case FileMode.Open:
                 case FileMode.Append:
-                    // With Open or Append a failed extraction is an error; with OpenOrCreate it
-                    // only leaves the folder empty, e.g. for a new archive.
+                    // With Open or Append a failed extraction is an error; with OpenOrCreate only a
+                    // missing archive is not, and leaves the folder empty for a new archive.
                     if (!Extract(pArchiveFile, pFolder, _observer))
                         throw new FileNotFoundException();
                     break;
 
                 case FileMode.OpenOrCreate:
-                    Extract(pArchiveFile, pFolder, _observer);
+                    if (!Extract(pArchiveFile, pFolder, _observer) && File.Exists(pArchiveFile))
+                        throw new FileNotFoundException();
                     break;
             }
         }
