@@ -36,6 +36,14 @@ namespace Quest.Tests
 
 				using (var ini = new IniFile(path))
 					Assert.Equal(-1, ini.ReadInt32("Window/Width", -1));
+
+				// A file that another holds open when the settings load is not saved over.
+				IniFile locked;
+				using (File.Open(path, FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+					locked = new IniFile(path);
+				locked.WriteInt32("Window/Height", 480);
+				locked.Dispose();
+				Assert.Contains("Plain=top", File.ReadAllText(path));
 			}
 			finally
 			{

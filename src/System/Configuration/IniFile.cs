@@ -32,6 +32,7 @@ namespace System.Configuration
 		private static char[] SpecialUriEscapeCharacters = new char[] {'\r', '\n', '%'};
 
 		private bool Modified;
+		private bool pUnreadable;
 		private string pFileName;
 		private Encoding pEncoding;
 		private Sections pSections = new Sections();
@@ -238,12 +239,13 @@ namespace System.Configuration
 			try
 			{
 				// Any failure opening the input, including a missing file name, is swallowed and
-				// leads to an empty settings set.
+				// leads to an empty settings set; an existing file that failed is not saved over.
 				fs = CreateInputStream();
 			}
 			catch (Exception)
 			{
 				fs = null;
+				pUnreadable = File.Exists(pFileName);
 			}
 
 			try
@@ -260,11 +262,11 @@ namespace System.Configuration
 		
 		/// <summary>
 		/// Writes the whole file again, and only when something has changed since the last load or
-		/// save.
+		/// save, and the file could be read.
 		/// </summary>
 		private void UpdateFile()
 		{
-			if (!Modified)
+			if (!Modified || pUnreadable)
 				return;
 
 			// FileMode.Create truncates the file, so every section is rewritten in memory order
