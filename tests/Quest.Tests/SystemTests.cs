@@ -159,7 +159,7 @@ namespace Quest.Tests
 				Assert.Equal(new[] { three, two, one }, new List<uint>(list).ToArray());
 				Assert.Equal("four", new PersistentList(file, 16).GetDataAsString(two));
 				Assert.Null(list.GetDataAsString(one));
-				Assert.Throws<NotSupportedException>(() => new PersistentList(file, 32).GetDataAsString(one));
+				Assert.Throws<NotSupportedException>(() => new PersistentList(file, 1040).GetDataAsString(one));
 			}
 			finally
 			{

@@ -187,10 +187,9 @@ namespace System.IO
 
 		private uint HeaderSignature
 		{
-			// The maximum data size is ORed into the signature. A file opened with a different
-			// maxDataSize is therefore rejected in Connect, as long as the size fits in the low
-			// bits.
-			get { return 0xa3b51c00u | _maxDataSize; }
+			// The maximum data size is XORed into the signature, so each size gives its own
+			// signature, and a file opened with a different maxDataSize is rejected in Connect.
+			get { return 0xa3b51c00u ^ _maxDataSize; }
 		}
 
 		private uint SizeOfRecord
