@@ -310,6 +310,11 @@ namespace Quest.Tests
 					using (var message = receiver.Receive())
 						Assert.Equal(MessageBoard.ToEveryone, message.To);
 					Assert.Null(receiver.Receive());
+
+					// The same id written with braces and dashes joins the board instead of clearing it.
+					using (var late = new MessageBoard(id.ToString("B")))
+					using (var message = late.Receive())
+						Assert.Equal("hello", message?.Subject);
 				}
 			}
 			finally

@@ -177,8 +177,9 @@ namespace System.Threading
 			InitializeSharedFolder(id);
 			bool initialized;
 			// The creator of the mutex owns it at once, so it can clear the folder before any
-			// other process connects.
-			_lock = new Mutex(true, "MessageBoard" + id, out initialized);
+			// other process connects. The mutex is named after the folder, so every form of one id
+			// shares it.
+			_lock = new Mutex(true, "MessageBoard" + Path.GetFileName(_sharedFolder), out initialized);
 			_signature = Guid.NewGuid().ToString("N").ToLower();
 			if (initialized)
 			{
