@@ -324,6 +324,41 @@ namespace Quest.Tests
 		}
 
 		[Fact]
+		public void MessageBoardTakesTurnsBetweenThreads()
+		{
+			var id = Guid.NewGuid();
+			try
+			{
+				using (var board = new MessageBoard(id))
+				{
+					Exception error = null;
+					ThreadStart send = () =>
+					{
+						try
+						{
+							for (int i = 0; i < 50; i++)
+								board.Send(null, "n", "x");
+						}
+						catch (Exception e)
+						{
+							error = e;
+						}
+					};
+					var first = new Thread(send) { IsBackground = true };
+					var second = new Thread(send) { IsBackground = true };
+					first.Start();
+					second.Start();
+					Assert.True(first.Join(30000) && second.Join(30000));
+					Assert.Null(error);
+				}
+			}
+			finally
+			{
+				Directory.Delete(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "System.Threading.MessageBoard", id.ToString("N")), true);
+			}
+		}
+
+		[Fact]
 		public void S11_ArchiveWriterHoldsEachPageWithItsMimeType()
 		{
 			var output = new StringWriter();

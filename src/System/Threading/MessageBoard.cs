@@ -343,15 +343,16 @@ namespace System.Threading
 		}
 
 		/// <summary>
-		/// Reentrant within one instance: the mutex is waited on only at the first level, and the
-		/// count tracks nesting. The lock(this) keeps the count consistent across threads.
+		/// Reentrant: the mutex counts the nested waits of the thread that owns it, so every level
+		/// waits and releases, and another thread waits until the owner has released it. The
+		/// count tracks nesting; the lock(this) keeps it consistent across threads.
 		/// </summary>
 		protected void Lock()
 		{
+			if (!_lock.WaitOne())
+				throw new ApplicationException("Lock failed");
 			lock (this)
 			{
-				if ((_lockCount == 0) && (!_lock.WaitOne()))
-					throw new ApplicationException("Lock failed");
 				_lockCount++;
 			}
 		}
@@ -361,9 +362,8 @@ namespace System.Threading
 			lock (this)
 			{
 				_lockCount--;
-				if (_lockCount == 0)
-					_lock.ReleaseMutex();
 			}
+			_lock.ReleaseMutex();
 		}
 
 		protected virtual void Initialize()
