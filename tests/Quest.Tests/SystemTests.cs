@@ -258,6 +258,14 @@ namespace Quest.Tests
 				Assert.Equal(data[1500], stream.ReadByte());
 				Assert.Throws<ArgumentException>(() => stream.Seek(1, SeekOrigin.End));
 			}
+
+			// A base stream that ends before the given length stops a forward seek at its end.
+			using (var stream = new SeekableInputStream(new MemoryStream(data, 0, 10), null, 20))
+			{
+				var seek = System.Threading.Tasks.Task.Run(() => stream.Seek(15, SeekOrigin.Begin));
+				Assert.True(seek.Wait(10000));
+				Assert.Equal(10, seek.Result);
+			}
 		}
 
 		[Fact]

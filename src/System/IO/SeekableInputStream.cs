@@ -276,8 +276,11 @@ namespace System.IO
 					long bytesToRead = newPosition - oldPosition;
 					if (bytesToRead > buffer.Length)
 						bytesToRead = buffer.Length;
-					// If the base stream ends early, Read returns 0 and this loop does not finish.
-					oldPosition += this.Read(buffer, 0, Convert.ToInt32(bytesToRead));
+					int bytesRead = this.Read(buffer, 0, Convert.ToInt32(bytesToRead));
+					// If the base stream ends early, Read returns 0 and the position stays at its end.
+					if (bytesRead == 0)
+						return _position;
+					oldPosition += bytesRead;
 				}
 				return newPosition;
 
