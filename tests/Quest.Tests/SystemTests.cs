@@ -449,7 +449,11 @@ namespace Quest.Tests
 				table.Columns.Add("Name", typeof(string));
 				table.Columns.Add("Age", typeof(int));
 				table.Columns.Add("Height", typeof(double));
-				table.Rows.Add("Ann", 31, 1.68);
+				table.Columns.Add("Born", typeof(DateTime));
+				table.Columns.Add("Pay", typeof(decimal));
+				table.Columns.Add("Staff", typeof(bool));
+				table.Columns.Add("Phone", typeof(long));
+				table.Rows.Add("Ann", 31, 1.68, new DateTime(1990, 5, 17), 2500.5m, true, 4930123456L);
 				table.Rows.Add("Bob", DBNull.Value, 1.5);
 				Xls.SaveTable(table, dsn);
 
@@ -459,6 +463,10 @@ namespace Quest.Tests
 				Assert.Equal(31, Convert.ToInt32(loaded.Rows[0]["Age"]));
 				Assert.Equal(1.68, Convert.ToDouble(loaded.Rows[0]["Height"]));
 				Assert.Equal(DBNull.Value, loaded.Rows[1]["Age"]);
+				Assert.Equal(new DateTime(1990, 5, 17), loaded.Rows[0]["Born"]);
+				Assert.Equal(2500.5m, Convert.ToDecimal(loaded.Rows[0]["Pay"]));
+				Assert.Equal(true, loaded.Rows[0]["Staff"]);
+				Assert.Equal(4930123456L, Convert.ToInt64(loaded.Rows[0]["Phone"]));
 			}
 			finally
 			{

@@ -270,12 +270,19 @@ namespace System.Data.Common
 							adapter.SetParameterType(parameter, Adapter.DataType.String, size);
 							createColumns += string.Format("{0} {1}({2})", QuotedFieldName(column.ColumnName), adapter.GetDataType(Adapter.DataType.String), size);
 						}
-					} else if (column.DataType == typeof(float) || column.DataType == typeof(double)) {
+					} else if (column.DataType == typeof(float) || column.DataType == typeof(double) || column.DataType == typeof(decimal) || column.DataType == typeof(long) || column.DataType == typeof(ulong) || column.DataType == typeof(uint)) {
+						// Decimals and integers that do not fit in 32 bits are kept as doubles.
 						adapter.SetParameterType(parameter, Adapter.DataType.Float);
 						createColumns += string.Format("{0} {1}", QuotedFieldName(column.ColumnName), adapter.GetDataType(Adapter.DataType.Float));
 					} else if (column.DataType == typeof(Guid)) {
 						adapter.SetParameterType(parameter, Adapter.DataType.Guid);
 						createColumns += string.Format("{0} {1}", QuotedFieldName(column.ColumnName), adapter.GetDataType(Adapter.DataType.Guid));
+					} else if (column.DataType == typeof(DateTime)) {
+						adapter.SetParameterType(parameter, Adapter.DataType.DateTime);
+						createColumns += string.Format("{0} {1}", QuotedFieldName(column.ColumnName), adapter.GetDataType(Adapter.DataType.DateTime));
+					} else if (column.DataType == typeof(bool)) {
+						adapter.SetParameterType(parameter, Adapter.DataType.Boolean);
+						createColumns += string.Format("{0} {1}", QuotedFieldName(column.ColumnName), adapter.GetDataType(Adapter.DataType.Boolean));
 					} else {
 						adapter.SetParameterType(parameter, Adapter.DataType.Integer);
 						createColumns += string.Format("{0} {1}", QuotedFieldName(column.ColumnName), adapter.GetDataType(Adapter.DataType.Integer));
@@ -431,7 +438,9 @@ namespace System.Data.Common
 				Memo,
 				String,
 				Float,
-				Guid
+				Guid,
+				DateTime,
+				Boolean
 			}
 
 			public string newLine;
@@ -465,6 +474,12 @@ namespace System.Data.Common
 						// A GUID is stored as its 36-character hyphenated text form.
 						parameter.Size = 36;
 						break;
+					case DataType.DateTime:
+						parameter.DbType = System.Data.DbType.DateTime;
+						break;
+					case DataType.Boolean:
+						parameter.DbType = System.Data.DbType.Boolean;
+						break;
 					default:
 						throw new NotSupportedException();
 				}
@@ -482,6 +497,10 @@ namespace System.Data.Common
 						return "double";
 					case DataType.Guid:
 						return "text(36)";
+					case DataType.DateTime:
+						return "datetime";
+					case DataType.Boolean:
+						return "bit";
 					default:
 						throw new NotSupportedException();
 				}
