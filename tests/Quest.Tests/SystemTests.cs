@@ -453,6 +453,7 @@ namespace Quest.Tests
 				table.Columns.Add("Pay", typeof(decimal));
 				table.Columns.Add("Staff", typeof(bool));
 				table.Columns.Add("Phone", typeof(long));
+				var schema = table.Clone();
 				table.Rows.Add("Ann", 31, 1.68, new DateTime(1990, 5, 17), 2500.5m, true, 4930123456L);
 				table.Rows.Add("Bob", DBNull.Value, 1.5);
 				Xls.SaveTable(table, dsn);
@@ -467,6 +468,11 @@ namespace Quest.Tests
 				Assert.Equal(2500.5m, Convert.ToDecimal(loaded.Rows[0]["Pay"]));
 				Assert.Equal(true, loaded.Rows[0]["Staff"]);
 				Assert.Equal(4930123456L, Convert.ToInt64(loaded.Rows[0]["Phone"]));
+
+				// Rows from a reader, with a table that holds only the columns
+				schema.TableName = "Copy";
+				Xls.SaveTable(schema, table.CreateDataReader(), dsn, null);
+				Assert.Equal("Ann", Xls.LoadTable(dsn, "Copy").Rows[0]["Name"]);
 			}
 			finally
 			{

@@ -308,18 +308,18 @@ namespace System.Data.Common
 			return cmdInsert;
 		}
 		
-		private void UpdateTableColumns(System.Data.DataTable table)
+		private void UpdateTableColumns(System.Data.DataTable table, int minimumSize)
 		{
 			// size check
 			var targets = new System.Collections.Generic.List<System.Data.DataColumn>();
 			var sizes = new System.Collections.Generic.List<int>();
 			foreach (System.Data.DataColumn column in table.Columns) {
-				// A string column with no known length is sized to its longest value in the rows.
-				// The minimum is 1, so an all-null column becomes text(1).
+				// A string column with no known length is sized to its longest value in the rows,
+				// at least minimumSize, so with 1 an all-null column becomes text(1).
 				if (column.DataType == typeof(string) && column.MaxLength <= 0) {
 					// The type of this column is string, but unknown size
 					targets.Add(column);
-					sizes.Add(1);
+					sizes.Add(minimumSize);
 				}
 			}
 			if (targets.Count == 0) { return; }
@@ -358,8 +358,8 @@ namespace System.Data.Common
 			
 			try {
 				// This must run before the column types are generated, so that string sizes are
-				// known.
-				UpdateTableColumns(sourceTable);
+				// known. The rows of a reader are not known yet, so its strings take the largest size.
+				UpdateTableColumns(sourceTable, useDataReader ? int.MaxValue : 1);
 				
 				DbCommand cmdInsert = CreateTable(tableName, sourceTable.Columns, sourceTable.PrimaryKey);
 				try {
