@@ -572,6 +572,8 @@ namespace System.Data.Common
 						return "nvarchar";
 					case DataType.Guid:
 						return "uniqueidentifier";
+					case DataType.Float:
+						return "float";
 					default:
 						return base.GetDataType(type);
 				}
