@@ -47,8 +47,10 @@ namespace Quest.Tests
 
 				var target = Path.Combine(folder, "out");
 				Directory.CreateDirectory(target);
+				File.WriteAllText(Path.Combine(target, "Table.csv"), "old");
 				ZipFile.Extract(archive, target);
 				Assert.Equal("hi", File.ReadAllText(Path.Combine(target, "sub", "note.txt")));
+				Assert.Equal("a,b", File.ReadAllText(Path.Combine(target, "Table.csv")));
 
 				var copy = Path.Combine(folder, "copy.zip");
 				ZipFile.Create(copy, target);

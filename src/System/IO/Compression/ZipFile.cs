@@ -398,9 +398,10 @@ namespace System.IO.Compression
             public bool AddFile(string compressedName)
             {
                 bool duplicate = _compressedNames.Contains(compressedName);
-                // A name already on disk but not yet written by this extraction clashes with a
-                // file of another case; it is renamed instead of overwritten.
-                if (File.Exists(ResolvePath(compressedName)) && !duplicate)
+                // A name already on disk that this extraction wrote in another case clashes with
+                // that file; it is renamed instead of overwritten. A file that was in the folder
+                // before is overwritten.
+                if (File.Exists(ResolvePath(compressedName)) && !duplicate && _compressedNames.Exists(n => String.Compare(n, compressedName, true) == 0))
                 {
                     _handle.AddDuplicateFile(compressedName);
                 }
