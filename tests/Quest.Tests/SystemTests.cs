@@ -276,6 +276,7 @@ namespace Quest.Tests
 			var root = Path.GetTempPath();
 			Assert.Equal(Path.Combine("..", "..", "x", "y.txt"), PathBuilder.GetRelativePath(Path.Combine(root, "a", "b", "c"), Path.Combine(root, "a", "x", "y.txt")));
 			Assert.Equal("c", PathBuilder.GetRelativePath(Path.Combine(root, "a"), Path.Combine(root, "A", "c")));
+			Assert.Equal(Path.Combine("a", "c"), PathBuilder.GetRelativePath(root, Path.Combine(root, "a", "c")));
 		}
 
 		[Fact]

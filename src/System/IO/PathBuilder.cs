@@ -66,13 +66,18 @@ namespace System.IO
 				if (String.Compare(Items[idx], b2.Items[idx],true) != 0)
 					break;
 			}
+			// Paths on different drives share no segment, so no relative path leads across.
+			if (idx == 0)
+				return b2.FullPath;
 
 			PathBuilder bb = new PathBuilder();
 			// Each segment of this path past the shared prefix becomes "..". In the example that
-			// is two segments, giving ..\..\x.
+			// is two segments, giving ..\..\x. The empty last segment of a path that ends with a
+			// separator is no folder.
 			for (int i = Items.Count - idx; i > 0; i--)
 			{
-				bb.Items.Add("..");
+				if (Items[idx + i - 1].Length != 0)
+					bb.Items.Add("..");
 			}
 			for (int i = idx; i < b2.Items.Count; i++)
 			{
