@@ -416,7 +416,6 @@ namespace Quest.Tests
 			var process = new Process();
 			process.StartInfo.FileName = "sh";
 			process.StartInfo.Arguments = "-c \"echo oops >&2\"";
-			process.StartInfo.UseShellExecute = false;
 			Assert.Equal("oops\n", ProcessHelper.RunWithErrorOutput(process));
 
 			using (var bitmap = IconHelper.GetBitmap(SystemIcons.Application))
