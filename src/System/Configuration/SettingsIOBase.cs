@@ -80,7 +80,7 @@ namespace System.Configuration
 				for (int i = 0; i < strs.Length; i++)
 				{
 					string item = strs[i].Trim();
-					if (item.StartsWith("\"") && item.EndsWith("\""))
+					if (item.Length > 1 && item.StartsWith("\"") && item.EndsWith("\""))
 						item = item.Substring(1, item.Length - 2);
 					strs[i] = item;
 				}
