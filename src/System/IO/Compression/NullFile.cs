@@ -32,6 +32,8 @@ namespace System.IO.Compression
 
         public void Open(string ArchiveFile, FileMode mode, FileAccess access)
         {
+            // A temporary folder owned from an earlier Open is deleted first.
+            Dispose(true);
             if (String.IsNullOrEmpty(ArchiveFile))
             {
                 pFolderOwned = true;
