@@ -99,7 +99,7 @@ namespace System.Web
 			_mainId = String.Format("<archiveWriter.{0}@localhost>", GenUid());
 			// start= names the root part. Only a page created with mainPage=true carries that
 			// Content-Id.
-			_output.WriteLine(String.Format("Content-Type: multipart/related; start={0}; boundary={1}", _mainId, _boundary));
+			_output.WriteLine(String.Format("Content-Type: multipart/related; start=\"{0}\"; boundary={1}", _mainId, _boundary));
 			_output.WriteLine("MIME-Version: 1.0");
 		}
 		
