@@ -47,8 +47,10 @@ namespace Quest.Tests
 
 				var target = Path.Combine(folder, "out");
 				Directory.CreateDirectory(target);
+				File.WriteAllText(Path.Combine(target, "Table.csv"), "old");
 				ZipFile.Extract(archive, target);
 				Assert.Equal("hi", File.ReadAllText(Path.Combine(target, "sub", "note.txt")));
+				Assert.Equal("a,b", File.ReadAllText(Path.Combine(target, "Table.csv")));
 
 				var copy = Path.Combine(folder, "copy.zip");
 				ZipFile.Create(copy, target);
@@ -103,6 +105,37 @@ namespace Quest.Tests
 		}
 
 		[Fact]
+		public void ZipFileKeepsTheOldArchiveWhenRepackingIsCancelledOrExtractionFails()
+		{
+			var folder = NewFolder();
+			try
+			{
+				var archive = Path.Combine(folder, "data.zip");
+				var data = new byte[4000];
+				new Random(1).NextBytes(data);
+				using (var zip = new ZipFile(archive))
+					File.WriteAllText(zip.CreateFile("Table.csv"), Convert.ToBase64String(data));
+				var before = File.ReadAllBytes(archive);
+
+				var progress = new RecordingProgress();
+				var open = new ZipFile(progress, archive);
+				progress.Cancel = true;
+				Assert.Throws<OperationCanceledException>(() => open.Dispose());
+				Assert.Equal(before, File.ReadAllBytes(archive));
+				Assert.Single(Directory.GetFiles(folder));
+
+				// An archive cut short fails to open instead of being repacked without its data.
+				using (var stream = File.OpenWrite(archive))
+					stream.SetLength(stream.Length / 2);
+				Assert.Throws<FileNotFoundException>(() => new ZipFile(archive));
+			}
+			finally
+			{
+				Directory.Delete(folder, true);
+			}
+		}
+
+		[Fact]
 		public void PersistentListReusesFreedSlotsAndPostponesRemovalWhileWalked()
 		{
 			var file = Path.GetTempFileName();
@@ -128,7 +161,7 @@ namespace Quest.Tests
 				Assert.Equal(new[] { three, two, one }, new List<uint>(list).ToArray());
 				Assert.Equal("four", new PersistentList(file, 16).GetDataAsString(two));
 				Assert.Null(list.GetDataAsString(one));
-				Assert.Throws<NotSupportedException>(() => new PersistentList(file, 32).GetDataAsString(one));
+				Assert.Throws<NotSupportedException>(() => new PersistentList(file, 1040).GetDataAsString(one));
 			}
 			finally
 			{
@@ -227,6 +260,14 @@ namespace Quest.Tests
 				Assert.Equal(data[1500], stream.ReadByte());
 				Assert.Throws<ArgumentException>(() => stream.Seek(1, SeekOrigin.End));
 			}
+
+			// A base stream that ends before the given length stops a forward seek at its end.
+			using (var stream = new SeekableInputStream(new MemoryStream(data, 0, 10), null, 20))
+			{
+				var seek = System.Threading.Tasks.Task.Run(() => stream.Seek(15, SeekOrigin.Begin));
+				Assert.True(seek.Wait(10000));
+				Assert.Equal(10, seek.Result);
+			}
 		}
 
 		[Fact]
@@ -235,6 +276,7 @@ namespace Quest.Tests
 			var root = Path.GetTempPath();
 			Assert.Equal(Path.Combine("..", "..", "x", "y.txt"), PathBuilder.GetRelativePath(Path.Combine(root, "a", "b", "c"), Path.Combine(root, "a", "x", "y.txt")));
 			Assert.Equal("c", PathBuilder.GetRelativePath(Path.Combine(root, "a"), Path.Combine(root, "A", "c")));
+			Assert.Equal(Path.Combine("a", "c"), PathBuilder.GetRelativePath(root, Path.Combine(root, "a", "c")));
 		}
 
 		[Fact]
@@ -279,6 +321,46 @@ namespace Quest.Tests
 					using (var message = receiver.Receive())
 						Assert.Equal(MessageBoard.ToEveryone, message.To);
 					Assert.Null(receiver.Receive());
+
+					// The same id written with braces and dashes joins the board instead of clearing it.
+					using (var late = new MessageBoard(id.ToString("B")))
+					using (var message = late.Receive())
+						Assert.Equal("hello", message?.Subject);
+				}
+			}
+			finally
+			{
+				Directory.Delete(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "System.Threading.MessageBoard", id.ToString("N")), true);
+			}
+		}
+
+		[Fact]
+		public void MessageBoardTakesTurnsBetweenThreads()
+		{
+			var id = Guid.NewGuid();
+			try
+			{
+				using (var board = new MessageBoard(id))
+				{
+					Exception error = null;
+					ThreadStart send = () =>
+					{
+						try
+						{
+							for (int i = 0; i < 50; i++)
+								board.Send(null, "n", "x");
+						}
+						catch (Exception e)
+						{
+							error = e;
+						}
+					};
+					var first = new Thread(send) { IsBackground = true };
+					var second = new Thread(send) { IsBackground = true };
+					first.Start();
+					second.Start();
+					Assert.True(first.Join(30000) && second.Join(30000));
+					Assert.Null(error);
 				}
 			}
 			finally
@@ -334,7 +416,6 @@ namespace Quest.Tests
 			var process = new Process();
 			process.StartInfo.FileName = "sh";
 			process.StartInfo.Arguments = "-c \"echo oops >&2\"";
-			process.StartInfo.UseShellExecute = false;
 			Assert.Equal("oops\n", ProcessHelper.RunWithErrorOutput(process));
 
 			using (var bitmap = IconHelper.GetBitmap(SystemIcons.Application))
@@ -370,7 +451,12 @@ namespace Quest.Tests
 				table.Columns.Add("Name", typeof(string));
 				table.Columns.Add("Age", typeof(int));
 				table.Columns.Add("Height", typeof(double));
-				table.Rows.Add("Ann", 31, 1.68);
+				table.Columns.Add("Born", typeof(DateTime));
+				table.Columns.Add("Pay", typeof(decimal));
+				table.Columns.Add("Staff", typeof(bool));
+				table.Columns.Add("Phone", typeof(long));
+				var schema = table.Clone();
+				table.Rows.Add("Ann", 31, 1.68, new DateTime(1990, 5, 17), 2500.5m, true, 4930123456L);
 				table.Rows.Add("Bob", DBNull.Value, 1.5);
 				Xls.SaveTable(table, dsn);
 
@@ -380,6 +466,15 @@ namespace Quest.Tests
 				Assert.Equal(31, Convert.ToInt32(loaded.Rows[0]["Age"]));
 				Assert.Equal(1.68, Convert.ToDouble(loaded.Rows[0]["Height"]));
 				Assert.Equal(DBNull.Value, loaded.Rows[1]["Age"]);
+				Assert.Equal(new DateTime(1990, 5, 17), loaded.Rows[0]["Born"]);
+				Assert.Equal(2500.5m, Convert.ToDecimal(loaded.Rows[0]["Pay"]));
+				Assert.Equal(true, loaded.Rows[0]["Staff"]);
+				Assert.Equal(4930123456L, Convert.ToInt64(loaded.Rows[0]["Phone"]));
+
+				// Rows from a reader, with a table that holds only the columns
+				schema.TableName = "Copy";
+				Xls.SaveTable(schema, table.CreateDataReader(), dsn, null);
+				Assert.Equal("Ann", Xls.LoadTable(dsn, "Copy").Rows[0]["Name"]);
 			}
 			finally
 			{

@@ -270,12 +270,19 @@ namespace System.Data.Common
 							adapter.SetParameterType(parameter, Adapter.DataType.String, size);
 							createColumns += string.Format("{0} {1}({2})", QuotedFieldName(column.ColumnName), adapter.GetDataType(Adapter.DataType.String), size);
 						}
-					} else if (column.DataType == typeof(float) || column.DataType == typeof(double)) {
+					} else if (column.DataType == typeof(float) || column.DataType == typeof(double) || column.DataType == typeof(decimal) || column.DataType == typeof(long) || column.DataType == typeof(ulong) || column.DataType == typeof(uint)) {
+						// Decimals and integers that do not fit in 32 bits are kept as doubles.
 						adapter.SetParameterType(parameter, Adapter.DataType.Float);
 						createColumns += string.Format("{0} {1}", QuotedFieldName(column.ColumnName), adapter.GetDataType(Adapter.DataType.Float));
 					} else if (column.DataType == typeof(Guid)) {
 						adapter.SetParameterType(parameter, Adapter.DataType.Guid);
 						createColumns += string.Format("{0} {1}", QuotedFieldName(column.ColumnName), adapter.GetDataType(Adapter.DataType.Guid));
+					} else if (column.DataType == typeof(DateTime)) {
+						adapter.SetParameterType(parameter, Adapter.DataType.DateTime);
+						createColumns += string.Format("{0} {1}", QuotedFieldName(column.ColumnName), adapter.GetDataType(Adapter.DataType.DateTime));
+					} else if (column.DataType == typeof(bool)) {
+						adapter.SetParameterType(parameter, Adapter.DataType.Boolean);
+						createColumns += string.Format("{0} {1}", QuotedFieldName(column.ColumnName), adapter.GetDataType(Adapter.DataType.Boolean));
 					} else {
 						adapter.SetParameterType(parameter, Adapter.DataType.Integer);
 						createColumns += string.Format("{0} {1}", QuotedFieldName(column.ColumnName), adapter.GetDataType(Adapter.DataType.Integer));
@@ -301,18 +308,18 @@ namespace System.Data.Common
 			return cmdInsert;
 		}
 		
-		private void UpdateTableColumns(System.Data.DataTable table)
+		private void UpdateTableColumns(System.Data.DataTable table, int minimumSize)
 		{
 			// size check
 			var targets = new System.Collections.Generic.List<System.Data.DataColumn>();
 			var sizes = new System.Collections.Generic.List<int>();
 			foreach (System.Data.DataColumn column in table.Columns) {
-				// A string column with no known length is sized to its longest value in the rows.
-				// The minimum is 1, so an all-null column becomes text(1).
+				// A string column with no known length is sized to its longest value in the rows,
+				// at least minimumSize, so with 1 an all-null column becomes text(1).
 				if (column.DataType == typeof(string) && column.MaxLength <= 0) {
 					// The type of this column is string, but unknown size
 					targets.Add(column);
-					sizes.Add(1);
+					sizes.Add(minimumSize);
 				}
 			}
 			if (targets.Count == 0) { return; }
@@ -351,8 +358,8 @@ namespace System.Data.Common
 			
 			try {
 				// This must run before the column types are generated, so that string sizes are
-				// known.
-				UpdateTableColumns(sourceTable);
+				// known. The rows of a reader are not known yet, so its strings take the largest size.
+				UpdateTableColumns(sourceTable, useDataReader ? int.MaxValue : 1);
 				
 				DbCommand cmdInsert = CreateTable(tableName, sourceTable.Columns, sourceTable.PrimaryKey);
 				try {
@@ -431,7 +438,9 @@ namespace System.Data.Common
 				Memo,
 				String,
 				Float,
-				Guid
+				Guid,
+				DateTime,
+				Boolean
 			}
 
 			public string newLine;
@@ -465,6 +474,12 @@ namespace System.Data.Common
 						// A GUID is stored as its 36-character hyphenated text form.
 						parameter.Size = 36;
 						break;
+					case DataType.DateTime:
+						parameter.DbType = System.Data.DbType.DateTime;
+						break;
+					case DataType.Boolean:
+						parameter.DbType = System.Data.DbType.Boolean;
+						break;
 					default:
 						throw new NotSupportedException();
 				}
@@ -482,6 +497,10 @@ namespace System.Data.Common
 						return "double";
 					case DataType.Guid:
 						return "text(36)";
+					case DataType.DateTime:
+						return "datetime";
+					case DataType.Boolean:
+						return "bit";
 					default:
 						throw new NotSupportedException();
 				}
@@ -553,6 +572,8 @@ namespace System.Data.Common
 						return "nvarchar";
 					case DataType.Guid:
 						return "uniqueidentifier";
+					case DataType.Float:
+						return "float";
 					default:
 						return base.GetDataType(type);
 				}

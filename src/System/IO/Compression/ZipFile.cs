@@ -252,14 +252,15 @@ namespace System.IO.Compression
             {
                 case FileMode.Open:
                 case FileMode.Append:
-                    // With Open or Append a failed extraction is an error; with OpenOrCreate it
-                    // only leaves the folder empty, e.g. for a new archive.
+                    // With Open or Append a failed extraction is an error; with OpenOrCreate only a
+                    // missing archive is not, and leaves the folder empty for a new archive.
                     if (!Extract(pArchiveFile, pFolder, _observer))
                         throw new FileNotFoundException();
                     break;
 
                 case FileMode.OpenOrCreate:
-                    Extract(pArchiveFile, pFolder, _observer);
+                    if (!Extract(pArchiveFile, pFolder, _observer) && File.Exists(pArchiveFile))
+                        throw new FileNotFoundException();
                     break;
             }
         }
@@ -397,9 +398,10 @@ namespace System.IO.Compression
             public bool AddFile(string compressedName)
             {
                 bool duplicate = _compressedNames.Contains(compressedName);
-                // A name already on disk but not yet written by this extraction clashes with a
-                // file of another case; it is renamed instead of overwritten.
-                if (File.Exists(ResolvePath(compressedName)) && !duplicate)
+                // A name already on disk that this extraction wrote in another case clashes with
+                // that file; it is renamed instead of overwritten. A file that was in the folder
+                // before is overwritten.
+                if (File.Exists(ResolvePath(compressedName)) && !duplicate && _compressedNames.Exists(n => String.Compare(n, compressedName, true) == 0))
                 {
                     _handle.AddDuplicateFile(compressedName);
                 }
@@ -646,6 +648,9 @@ namespace System.IO.Compression
         private static void InternalCreate(string archiveFile, IFileFeeder feeder, IProgress observer)
         {
             string fullName = Path.GetFullPath(archiveFile);
+            // The archive is written beside the old one under a temporary name and replaces it only
+            // when complete, so a cancelled or failed run leaves the old archive as it was.
+            string temporaryName = Path.Combine(Path.GetDirectoryName(fullName), Path.GetRandomFileName());
             string[] files = feeder.GetFiles();
             bool isObserver = observer != null;
             ulong progress = 0;
@@ -660,7 +665,7 @@ namespace System.IO.Compression
             }	
             try
             {
-                using (ZipOutputStream newFile = new ZipOutputStream(File.Create(fullName)))
+                using (ZipOutputStream newFile = new ZipOutputStream(File.Create(temporaryName)))
                 {
                     newFile.SetLevel(9); // 0 means store only - 1 means fastest compression - 9 means best compression 
                     // Zip64 is off, so entries and archives must stay within the classic zip size
@@ -762,9 +767,12 @@ namespace System.IO.Compression
                     newFile.Finish();
                     newFile.Close();
                 }
+                File.Delete(fullName);
+                File.Move(temporaryName, fullName);
             }
             finally
             {
+                File.Delete(temporaryName);
                 if (isObserver)
                     observer.Close();
             }
