@@ -264,16 +264,16 @@ namespace Explorer.Model
                 containerPath = null;
                 return;
             }
-            IRawFileSystem container1;
-            string resultPath = _fileSystem.GetBaseFileName(path, out container1);
-            if (container1 == null)
+            IRawFileSystem rawContainer;
+            string resultPath = _fileSystem.GetBaseFileName(path, out rawContainer);
+            if (rawContainer == null)
             {
                 container = null;
                 containerPath = resultPath;
                 return;
             }
             // Containers that are not full file systems cannot report their own location.
-            IFileSystem fileSystem = container1 as IFileSystem;
+            IFileSystem fileSystem = rawContainer as IFileSystem;
             if (fileSystem != null)
                 fileSystem.GetContainerInfo(resultPath, out container, out containerPath);
             else
