@@ -184,21 +184,21 @@ namespace Explorer.Engine
         /// </summary>
         private class Rewinder
         {
-            private WeakReference _fileSystem;
+            private WeakReference _archive;
             private ZipEntry _entry;
 
-            public Rewinder(ZipFile fileSystem, ZipEntry entry)
+            public Rewinder(ZipFile archive, ZipEntry entry)
             {
                 _entry = entry;
-                _fileSystem = new WeakReference(fileSystem, false);
+                _archive = new WeakReference(archive, false);
             }
 
             public Stream CreateStream()
             {
-                ZipFile fs = _fileSystem.Target as ZipFile;
-                if (fs == null)
+                ZipFile archive = _archive.Target as ZipFile;
+                if (archive == null)
                     throw new ObjectDisposedException("ICSharpCode.SharpZipLib.Zip.ZipFile");
-                return fs.GetInputStream(_entry);
+                return archive.GetInputStream(_entry);
             }
         }
 
