@@ -352,14 +352,14 @@ namespace Structure.Graph2D.GraphML
                 {
                     // Lines are the newlines plus one, and each adds VerticalSpace. For example,
                     // "a\nb" is 2 lines and adds 4 px of height.
-                    int lineBreaks = 1;
-                    int ic = 0;
-                    while ((ic = node.Text.IndexOf('\n', ic)) >= 0)
+                    int lineCount = 1;
+                    int index = 0;
+                    while ((index = node.Text.IndexOf('\n', index)) >= 0)
                     {
-                        lineBreaks++;
-                        ic++;
+                        lineCount++;
+                        index++;
                     }
-                    s.Height += lineBreaks * VerticalSpace;
+                    s.Height += lineCount * VerticalSpace;
                 }
 
                 WriteElement("y:Geometry", new[]
