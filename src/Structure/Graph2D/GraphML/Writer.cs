@@ -310,11 +310,9 @@ namespace Structure.Graph2D.GraphML
                 });
             }
             // The source end never gets an arrow; only the target arrow follows the edge.
-            string srcArrow = "none";
-            string tgtArrow = yWorks.Constants.Encode(edge.TargetArrow);
             WriteElement("y:Arrows", new[]
-            { "source", srcArrow,
-              "target", tgtArrow
+            { "source", "none",
+              "target", yWorks.Constants.Encode(edge.TargetArrow)
             });
             if (edge.SmoothBends)
             {
