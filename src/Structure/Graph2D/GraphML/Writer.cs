@@ -386,10 +386,10 @@ namespace Structure.Graph2D.GraphML
                     string nodeText = node.EncodedText;
                     if (textIsHTML)
                     {
-                        // The division is integer division done before the conversion. For
+                        // The division is integer division. For
                         // example, a width of 250 gives a margin of 2 + 2 = 4 px. Only literal
                         // "<html>" and "</html>" tags are rewritten.
-                        int divMarginWidth = HorizontalSpace + Convert.ToInt32(s.Width / 100);
+                        int divMarginWidth = HorizontalSpace + s.Width / 100;
                         nodeText = nodeText.Replace("<html>", string.Format("<html><div style=\"margin-left:{0}px\">", divMarginWidth)).Replace("</html>", "</div></html>");
                     }
                     // WriteString escapes the HTML, so it is stored as the label's text content,
