@@ -310,11 +310,9 @@ namespace Structure.Graph2D.GraphML
                 });
             }
             // The source end never gets an arrow; only the target arrow follows the edge.
-            string srcArrow = "none";
-            string tgtArrow = yWorks.Constants.Encode(edge.TargetArrow);
             WriteElement("y:Arrows", new[]
-            { "source", srcArrow,
-              "target", tgtArrow
+            { "source", "none",
+              "target", yWorks.Constants.Encode(edge.TargetArrow)
             });
             if (edge.SmoothBends)
             {
@@ -352,14 +350,14 @@ namespace Structure.Graph2D.GraphML
                 {
                     // Lines are the newlines plus one, and each adds VerticalSpace. For example,
                     // "a\nb" is 2 lines and adds 4 px of height.
-                    int lineBreaks = 1;
-                    int ic = 0;
-                    while ((ic = node.Text.IndexOf('\n', ic)) >= 0)
+                    int lineCount = 1;
+                    int index = 0;
+                    while ((index = node.Text.IndexOf('\n', index)) >= 0)
                     {
-                        lineBreaks++;
-                        ic++;
+                        lineCount++;
+                        index++;
                     }
-                    s.Height += lineBreaks * VerticalSpace;
+                    s.Height += lineCount * VerticalSpace;
                 }
 
                 WriteElement("y:Geometry", new[]
@@ -388,10 +386,10 @@ namespace Structure.Graph2D.GraphML
                     string nodeText = node.EncodedText;
                     if (textIsHTML)
                     {
-                        // The division is integer division done before the conversion. For
+                        // The division is integer division. For
                         // example, a width of 250 gives a margin of 2 + 2 = 4 px. Only literal
                         // "<html>" and "</html>" tags are rewritten.
-                        int divMarginWidth = HorizontalSpace + Convert.ToInt32(s.Width / 100);
+                        int divMarginWidth = HorizontalSpace + s.Width / 100;
                         nodeText = nodeText.Replace("<html>", string.Format("<html><div style=\"margin-left:{0}px\">", divMarginWidth)).Replace("</html>", "</div></html>");
                     }
                     // WriteString escapes the HTML, so it is stored as the label's text content,
