@@ -44,8 +44,7 @@ namespace Quest.Atomic {
 		/// <returns>true if field is automatically linkable; otherwise false, and it depends on system configuration.</returns>
 		public static bool IsLinkable(IAtomFieldInfo info){
 			// The result is kept on the field info, so the type checks run only once per field.
-			var _CachedIsLinkable = info._CachedIsLinkable;
-			if (_CachedIsLinkable != null) {
+			if (info._CachedIsLinkable != null) {
 				return info._CachedIsLinkable.Value;
 			}
 
@@ -113,8 +112,7 @@ namespace Quest.Atomic {
 			}
 		}
 		public static IAtomFieldInfo[] GetFields(IAtomFactoryInfo factory, FieldFlags flags, string[] names){
-			string cacheKey = null;
-			cacheKey = GetCacheKey(flags,names);
+			string cacheKey = GetCacheKey(flags,names);
 			IAtomFieldInfo[] result = null;
 			if(factory._CachedGetFieldsTryGetValue(cacheKey,out result)){
 				return result;

@@ -239,7 +239,7 @@ namespace Quest.Atomic
 		
 		public IAtom BindDirect(IAtomCollection collection, int anID)
 		{
-			return collection == null ? (IAtom) null : collection[anID];
+			return collection == null ? null : collection[anID];
 		}
 
 		public IAtom BindDirect(IAtomCollection collection, string anUUID)

@@ -197,8 +197,8 @@ namespace Quest.Atomic.Graph2D
 				// the centre is 10 + 10 = 20.
 				totalRect.Width -= 1;
 				totalRect.Height -= 1;
-				int centerX = System.Convert.ToInt32(totalRect.Width / 2);
-				int centerY = System.Convert.ToInt32(totalRect.Height / 2);
+				int centerX = totalRect.Width / 2;
+				int centerY = totalRect.Height / 2;
 
 				graphDTO.Layout.X = totalRect.Location.X + centerX;
 				graphDTO.Layout.Y = totalRect.Location.Y + centerY;

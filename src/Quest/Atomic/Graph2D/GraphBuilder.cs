@@ -341,7 +341,7 @@ namespace Quest.Atomic.Graph2D {
 			this.BeginUpdate();
 			try {
 				foreach (var items in db.Collections) {
-					this.Add(items as IAtomCollection);
+					this.Add(items);
 				}
 			} finally {
 				this.EndUpdate();
