@@ -754,10 +754,10 @@ namespace Quest.Atomic
 				IAtomFieldInfo[] fields = GetFields(table.Columns);
 
 				System.Data.DataColumn idFld = null;
-				int ii = table.Columns.IndexOf("ID");
-				if (ii >= 0)
+				int idIndex = table.Columns.IndexOf("ID");
+				if (idIndex >= 0)
 				{
-					idFld = table.Columns[ii];
+					idFld = table.Columns[idIndex];
 				}
 
 				// Now the fields
@@ -774,7 +774,7 @@ namespace Quest.Atomic
 						ID = Convert.ToInt32(valueID.ToString());
 					}
 
-					IAtom usr = this.New(ID);
+					IAtom atom = this.New(ID);
 
 					for (int ci = 0; ci < fields.Length; ci++)
 					{
@@ -800,11 +800,11 @@ namespace Quest.Atomic
 									{
 										if (linkInfo.CollectionName == null)
 										{
-											_binder.BindDirect(usr, info, linkInfo.AtomID);
+											_binder.BindDirect(atom, info, linkInfo.AtomID);
 										}
 										else
 										{
-											_binder.BindDirect(usr, info, _binder.BindDirect(linkInfo.CollectionName), linkInfo.AtomID);
+											_binder.BindDirect(atom, info, _binder.BindDirect(linkInfo.CollectionName), linkInfo.AtomID);
 										}
 									}
 									else if (linkInfo.AtomUUID != AtomCollection.NullUUID)
@@ -816,7 +816,7 @@ namespace Quest.Atomic
 											throw new NotSupportedException();
 										}
 
-										_binder.BindDirect(usr, info, _binder.BindDirect(linkInfo.CollectionName), linkInfo.AtomUUID);
+										_binder.BindDirect(atom, info, _binder.BindDirect(linkInfo.CollectionName), linkInfo.AtomUUID);
 									}
 								}
 							}
@@ -825,7 +825,7 @@ namespace Quest.Atomic
 								// Not linkable
 
 								// SetValue can throw InvalidCastException
-								info.SetValue(usr, DataTableToAtomFieldValue(Convert.ChangeType(value, info.FieldType)));
+								info.SetValue(atom, DataTableToAtomFieldValue(Convert.ChangeType(value, info.FieldType)));
 							}
 						}
 					}

@@ -117,23 +117,23 @@ namespace Quest.Atomic {
 			if(factory._CachedGetFieldsTryGetValue(cacheKey,out result)){
 				return result;
 			}
-			var temp= new List<IAtomFieldInfo>();
+			var accepted= new List<IAtomFieldInfo>();
 			if(flags!=FieldFlags.All || names!=null){
 				// Every filtered query is built from the cached full list (All, no names), so
 				// fields keep the same indexes.
 				foreach(var info in GetFields(factory,FieldFlags.All,null)){
 					if(IsAcceptable(info,flags,names)){
-						temp.Add(info);
+						accepted.Add(info);
 					}
 				}
 				// When using select parameters apply the ordering specified.
 				if(names!=null && names.Length>1){
-					var pass = new List<IAtomFieldInfo>(temp);
-					temp.Clear();
+					var unordered = new List<IAtomFieldInfo>(accepted);
+					accepted.Clear();
 					for(var i=0;i<names.Length;i++){
-						var info = pass.Where(f => 0 == String.Compare(f.Name, names[i], true)).FirstOrDefault();
+						var info = unordered.Where(f => 0 == String.Compare(f.Name, names[i], true)).FirstOrDefault();
 						if(info!=null){
-							temp.Add(info);
+							accepted.Add(info);
 						}
 					}
 				}
@@ -151,7 +151,7 @@ namespace Quest.Atomic {
 					//
 					foreach(var info in metadata){
 						if(IsAcceptable(info,flags,names)){
-							temp.Add(info);
+							accepted.Add(info);
 						}
 						// The index grows for every member, skipped or not, so it stays unique
 						// across metadata, fields and properties.
@@ -169,7 +169,7 @@ namespace Quest.Atomic {
 						if(field.IsPublic && !field.IsStatic && !field.IsLiteral && !field.IsInitOnly && !field.IsNotSerialized){
 							var info = new AtomFieldInfo(index,field);
 							if(IsAcceptable(info,flags,names)){
-								temp.Add(info);
+								accepted.Add(info);
 							}
 						}
 						index++;
@@ -186,14 +186,14 @@ namespace Quest.Atomic {
 						if(property.CanRead && property.CanWrite && !property.GetGetMethod(true).IsStatic){
 							var info = new AtomFieldInfo(index,property);
 							if(IsAcceptable(info,flags,names)){
-								temp.Add(info);
+								accepted.Add(info);
 							}
 						}
 						index++;
 					}
 				}
 			}
-			result = temp.ToArray();
+			result = accepted.ToArray();
 			factory._CachedGetFieldsAdd(cacheKey,result);
 			return result;
 		}

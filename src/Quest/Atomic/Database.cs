@@ -174,12 +174,12 @@ namespace Quest.Atomic
 				_properties = null;
 			}
 			
-			var temp = OpenStorage(newDataFileName, FileMode.Create);
+			var newStorage = OpenStorage(newDataFileName, FileMode.Create);
 			
 			// Copy the contents of the temporary folder to the new storage.
 			var files = Directory.GetFiles(Home);
 			foreach (var file in files)
-				File.Copy(file, Path.Combine(temp.Folder, Path.GetFileName(file)));
+				File.Copy(file, Path.Combine(newStorage.Folder, Path.GetFileName(file)));
 			
 			// Close the old storage.
 			if (_storage != null)
@@ -192,7 +192,7 @@ namespace Quest.Atomic
 			}
 			
 			// Refresh storage.
-			_storage = temp;
+			_storage = newStorage;
 			
 			_dataFileName = newDataFileName;
 			// Set on _home directly, which skips the reload that the Home setter would trigger,

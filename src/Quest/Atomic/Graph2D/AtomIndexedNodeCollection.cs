@@ -74,12 +74,12 @@ namespace Quest.Atomic.Graph2D
 
 		}
 
-		private static IAtom GetLookupIndex(IAtom item)
+		private static IAtom GetLookupKey(IAtom item)
 		{
 			return item;
 		}
 
-		private static IAtom GetLookupIndex(Node item)
+		private static IAtom GetLookupKey(Node item)
 		{
 			return item.Data;
 		}
@@ -98,7 +98,7 @@ namespace Quest.Atomic.Graph2D
 			_atomLookupIndex.IsValid = true;
 			foreach (Node node in this)
 			{
-				IAtom key = GetLookupIndex(node);
+				IAtom key = GetLookupKey(node);
 				// Every node must have Data; a node without it makes lookups throw
 				// ArgumentOutOfRangeException.
 				if (key == null)
@@ -112,7 +112,7 @@ namespace Quest.Atomic.Graph2D
 		{
 			ValidateLookupIndex();
 			IndexEntry result;
-			if (_atomLookupIndex.TryGetValue(GetLookupIndex(item), out result))
+			if (_atomLookupIndex.TryGetValue(GetLookupKey(item), out result))
 				return result.Value;
 			return null;
 		}

@@ -320,9 +320,9 @@ namespace Quest.Atomic.Graph2D {
 
 		public bool Update(Node node){
 			// Expects a template registered for the node's factory, since a missing one leaves
-			// info null.
-			var info = this[node.Data.GetFactory()];
-			var newLabel = this.Graph.NodeLabel(node.Data, info.NodeName(node.Data));
+			// template null.
+			var template = this[node.Data.GetFactory()];
+			var newLabel = this.Graph.NodeLabel(node.Data, template.NodeName(node.Data));
 			// Returns true only when the label actually changed, so callers can skip a redraw.
 			if (node.Label == newLabel) {
 				return false;
@@ -411,16 +411,16 @@ namespace Quest.Atomic.Graph2D {
 				foreach (var node in graphPart.Nodes){
 					// Assumes a template exists for every pasted factory, since Add returns null
 					// otherwise.
-					var w = this.Add(node.LinkedMirror);
+					var newNode = this.Add(node.LinkedMirror);
 					if (node.Position != null) {
 						// Example: zero (100,50) plus a stored position of (20,30) places the node at
 						// (120,80). A node with no stored position goes to zero itself.
-						w.Position = new Point(zero.X + node.Position.Value.X, zero.Y + node.Position.Value.Y);
+						newNode.Position = new Point(zero.X + node.Position.Value.X, zero.Y + node.Position.Value.Y);
 					} else {
-						w.Position = new Point(zero.X, zero.Y);
+						newNode.Position = new Point(zero.X, zero.Y);
 					}
-					w.Pin = node.Pin;
-					newOnly.Add(w);
+					newNode.Pin = node.Pin;
+					newOnly.Add(newNode);
 				}
 			} finally {
 				this.EndUpdate();
@@ -511,15 +511,15 @@ namespace Quest.Atomic.Graph2D {
 		}
 
 		/// <summary>
-		/// Lists the visible edge fields of fromAtom's template that can hold a toAtom record.
+		/// Lists the visible edge fields of fromFactory's template that can hold a toFactory record.
 		/// Returns null, not an empty array, when there are none, and callers test for null.
 		/// </summary>
-		private IAtomFieldInfo[] EdgeFields(IAtomFactoryInfo fromAtom, IAtomFactoryInfo toAtom){
-			if (fromAtom == null || toAtom == null) {
+		private IAtomFieldInfo[] EdgeFields(IAtomFactoryInfo fromFactory, IAtomFactoryInfo toFactory){
+			if (fromFactory == null || toFactory == null) {
 				return null;
 			}
 
-			var template = this[fromAtom];
+			var template = this[fromFactory];
 			if (template == null) {
 				return null;
 			}
@@ -528,7 +528,7 @@ namespace Quest.Atomic.Graph2D {
 			foreach (var field in template.EdgeFields){
 				if(template.GetIsVisible(field)){
 					// 2.0.2621: Check in reverse, not gonna work if interfaces!
-					if(toAtom.IsCompatibleWithField(field)){
+					if(toFactory.IsCompatibleWithField(field)){
 						if(fields==null){
 							// The list is created only on the first match, so the no-match case
 							// returns null without allocating.

@@ -160,7 +160,7 @@ namespace Quest.Atomic.Graph2D
                 // recursively. A record whose label is being built further up is left out, so the
                 // labels of records that link to each other in a cycle through name fields end.
                 object value = _nameFieldInfo[i].GetValue(item);
-                string temp = "";
+                string fieldText = "";
                 if (value != null)
                 {
                     if (value is IAtom)
@@ -173,31 +173,31 @@ namespace Quest.Atomic.Graph2D
                             if (linkValue != item && !_naming.Contains(linkValue))
                             {
                                 _naming.Add(item);
-                                try { temp = linkTemplate.NodeName(linkValue); }
+                                try { fieldText = linkTemplate.NodeName(linkValue); }
                                 finally { _naming.Remove(item); }
                             }
                         }
                         else
                         {
-                            temp = Convert.ToString(value);
+                            fieldText = Convert.ToString(value);
                         }
                     }
                     else
                     {
-                        temp = Convert.ToString(value);
+                        fieldText = Convert.ToString(value);
                     }
                 }
                 // The first field is always assigned, even when empty. Later empty fields are
                 // skipped, so there are no blank groups.
                 if (i == 0)
                 {   // attribute 0 is just text
-                    result = temp;
+                    result = fieldText;
                 }
-                else if (temp != "")
+                else if (fieldText != "")
                 {   // attributes after the first are label value pairs
                     // Example: name fields "Alpha", "", "Beta" give "Alpha" + NewLine + prefix +
                     // "Beta".
-                    result = result + Atom.NewLine + Quest.Graph2D.Node.LabelGroupPrefix + temp;
+                    result = result + Atom.NewLine + Quest.Graph2D.Node.LabelGroupPrefix + fieldText;
                 }
             }
             return result;
