@@ -144,7 +144,7 @@ namespace Quest.Atomic
 
 			// ID 0 asks for the next free slot: with 3 atoms the new one gets ID 4.
 			int idx;
-			if (ID == 0)
+			if (ID == NullID)
 			{
 				// New ID required. Add an element that will be modified in last step below
 				idx = Count + 1;
@@ -192,7 +192,7 @@ namespace Quest.Atomic
 			{
 				// ID 0 and IDs past the end give null rather than throwing; a negative ID still
 				// throws from the list.
-				return (ID == 0 ? null : (ID > Count ? null : _list[ID - 1]));
+				return (ID == NullID ? null : (ID > Count ? null : _list[ID - 1]));
 			}
 		}
 		#endregion
@@ -200,7 +200,7 @@ namespace Quest.Atomic
 		#region public IAtom New()
 		public IAtom New()
 		{
-			return New(0);
+			return New(NullID);
 		}
 		#endregion
 
@@ -211,7 +211,7 @@ namespace Quest.Atomic
 		/// </summary>
 		void IInternalAtomCollection.Delete(IAtom item)
 		{
-			if (item.ID == 0)
+			if (item.ID == NullID)
 			{
 				//Already deleted
 				return;
@@ -262,7 +262,7 @@ namespace Quest.Atomic
 				for (int i = item.ID - 1 + 1; i < Count; i++)
 				{
 					IAtom update = _list[i];
-					if (update.ID != 0)
+					if (update.ID != NullID)
 					{
 						// ID of the deleted item should be 0
 						update.ID = update.ID - 1;
@@ -274,7 +274,7 @@ namespace Quest.Atomic
 				_list.RemoveAt(Count - 1);
 
 				// An element not linked anywhere has ID zero
-				item.ID = 0;
+				item.ID = NullID;
 				((IInternalAtom)item).SetOwner(null);
 			}
 		}
@@ -765,7 +765,7 @@ namespace Quest.Atomic
 				{
 					// Rows with no ID column or a null ID are appended with the next free ID;
 					// explicit IDs may leave gaps filled by New.
-					int ID = 0;
+					int ID = NullID;
 
 					// If |idFld| is null the internal value ID is incremented
 					if ((idFld != null) && (!row.IsNull(idFld)))
@@ -796,7 +796,7 @@ namespace Quest.Atomic
 									// Links are resolved only when a binder exists; otherwise
 									// linkable columns are ignored.
 									AtomLinkInfo linkInfo = AtomLinkInfo.Deserialize(value);
-									if (linkInfo.AtomID != 0)
+									if (linkInfo.AtomID != NullID)
 									{
 										if (linkInfo.CollectionName == null)
 										{

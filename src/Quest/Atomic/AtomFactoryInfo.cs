@@ -520,7 +520,7 @@ namespace Quest.Atomic
 				return null;
 			}
 
-			if (value.ID == 0)
+			if (value.ID == AtomCollection.NullID)
 			{
 				throw new ArgumentOutOfRangeException();
 			}
@@ -535,7 +535,7 @@ namespace Quest.Atomic
 				return null;
 			}
 
-			if (value.ID == 0)
+			if (value.ID == AtomCollection.NullID)
 			{
 				throw new ArgumentOutOfRangeException();
 			}

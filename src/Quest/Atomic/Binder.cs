@@ -248,7 +248,7 @@ namespace Quest.Atomic
 				return null;
 
 			foreach (IAtom atom in collection)
-				if (atom.UUID == anUUID && atom.ID != 0)
+				if (atom.UUID == anUUID && atom.ID != AtomCollection.NullID)
 					return atom;
 			
 			return null;
@@ -261,7 +261,7 @@ namespace Quest.Atomic
 		public IAtom BindDirect(IAtom atom, IAtomFieldInfo field, int anID)
 		{
 			IAtom value = null;
-			if (anID != 0)
+			if (anID != AtomCollection.NullID)
 			{
 				// During an update a failed lookup is deferred, because the target may not be
 				// loaded yet; outside an update it fails at once.
@@ -291,7 +291,7 @@ namespace Quest.Atomic
 		                        IAtomCollection collection, int anID)
 		{
 			IAtom value = null;
-			if (collection != null && anID != 0)
+			if (collection != null && anID != AtomCollection.NullID)
 			{
 				if (updateLevel > 0)
 				{
