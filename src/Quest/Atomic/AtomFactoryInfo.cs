@@ -239,7 +239,7 @@ namespace Quest.Atomic
 		#region public bool? _CachedIsLinkable = null
 
 		// Cached information for AtomInfo.IsLinkable()
-		// * Written by AtomInfo.CreateFrom(Atom) (thread-safe)
+		// * Written by AtomInfo.IsLinkable()
 		// * Read-only afterwards
 		public bool? _CachedIsLinkable
 		{

@@ -29,7 +29,7 @@ namespace Quest.Atomic.Graph2D {
 		}
 
 		/// <summary>
-		/// Enders updates.
+		/// Ends updates.
 		/// </summary>
 		public void EndUpdate(){
 			// Each EndUpdate must pair with a BeginUpdate. An extra call makes the level negative,
