@@ -20,7 +20,7 @@ namespace System.Windows.Forms
 		{
 			QueueEntry entry = new QueueEntry();
 			entry.Task = task;
-			task.queue = entry;
+			task.entry = entry;
 			entries.Enqueue(entry);
 		}
 

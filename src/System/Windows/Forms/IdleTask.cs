@@ -13,14 +13,14 @@ namespace System.Windows.Forms
 	{
 		static IdleTask()
 		{
-			guard = new IdleQueue();
+			idleQueue = new IdleQueue();
 		}
 
-		// Queue guard, only one instance is necessary
-		private static IdleQueue guard;
+		// Idle queue, only one instance is necessary
+		private static IdleQueue idleQueue;
 
 		// Wrap-up shared queue entry of a queue item
-		internal QueueEntry queue;
+		internal QueueEntry entry;
 
 		protected Delegate handler;
 
@@ -30,7 +30,7 @@ namespace System.Windows.Forms
 		public IdleTask()
 		{
 			// Every instance enters the shared queue as soon as it is constructed.
-			guard.Add(this);
+			idleQueue.Add(this);
 		}
 
 		~IdleTask()
@@ -50,10 +50,10 @@ namespace System.Windows.Forms
 		/// </summary>
 		private void Dispose(bool disposing)
 		{
-			if (disposing && queue != null)
+			if (disposing && entry != null)
 			{
-				queue.Task = null;
-				queue = null;
+				entry.Task = null;
+				entry = null;
 			}
 		}
 
