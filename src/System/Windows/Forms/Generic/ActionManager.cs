@@ -69,13 +69,13 @@ namespace System.Windows.Forms.Generic
 		/// </summary>
 		public bool PerformAction(Keys keys)
 		{
-			foreach (var sm in _shortcuts)
+			foreach (var entry in _shortcuts)
 			{
-				foreach (var sc in sm.Value)
+				foreach (var shortcut in entry.Value)
 				{
-					if (KeyHandler.IsMatch(keys, sc))
+					if (KeyHandler.IsMatch(keys, shortcut))
 					{
-						PerformAction(sm.Key);
+						PerformAction(entry.Key);
 						return true;
 					}
 				}
@@ -117,9 +117,9 @@ namespace System.Windows.Forms.Generic
 		{
 			if (!item.IsValid)
 				return new ActionCode();
-			object localValue = _menuItems[item];
-			if (localValue != null)
-				return new ActionCode((MenuAction)localValue);
+			object action = _menuItems[item];
+			if (action != null)
+				return new ActionCode((MenuAction)action);
 			return new ActionCode();
 		}
 
@@ -138,10 +138,10 @@ namespace System.Windows.Forms.Generic
 
 		public bool HandlesAction(IMenuItemHandle item, MenuAction value)
 		{
-			ActionCode localValue = GetAction(item);
-			if (!localValue.Valid)
+			ActionCode action = GetAction(item);
+			if (!action.Valid)
 				return false;
-			return value.CompareTo(localValue.Value) == 0;
+			return value.CompareTo(action.Value) == 0;
 		}
 
 		/// <summary>
@@ -184,8 +184,8 @@ namespace System.Windows.Forms.Generic
 
 		public bool GetActionChecked(MenuAction action)
 		{
-			object localValue = _actionChecked[action];
-			return (localValue != null) && ((bool)localValue);
+			object value = _actionChecked[action];
+			return (value != null) && ((bool)value);
 		}
 
 		public void SetActionChecked(MenuAction action, bool value)
@@ -224,12 +224,12 @@ namespace System.Windows.Forms.Generic
 		/// </summary>
 		public string GetShortCutKeyDisplayString(MenuAction action)
 		{
-			IEnumerable<Keys> result = GetShortCutKeys(action);
-			if (result == null)
+			IEnumerable<Keys> keys = GetShortCutKeys(action);
+			if (keys == null)
 				return null;
-			if (result.Any())
+			if (keys.Any())
 			{
-				Keys first = result.First();
+				Keys first = keys.First();
 
 				StringBuilder s = new StringBuilder();
 				if (KeyHandler.GetModifier(first, Keys.Control))
@@ -261,9 +261,9 @@ namespace System.Windows.Forms.Generic
 
 		public string GetOriginalActionDisplayLabel(MenuAction action)
 		{
-			object localResult = _originalActionDisplayLabel[action];
-			if (localResult != null)
-				return (string)localResult;
+			object label = _originalActionDisplayLabel[action];
+			if (label != null)
+				return (string)label;
 			return GetActionDisplayLabel(action);
 		}
 
@@ -272,13 +272,13 @@ namespace System.Windows.Forms.Generic
 		/// </summary>
 		public string GetActionDisplayLabel(MenuAction action)
 		{
-			IList<IMenuItemHandle> localItems = GetActionMenuItems(action);
-			if (localItems.Count > 0)
+			IList<IMenuItemHandle> items = GetActionMenuItems(action);
+			if (items.Count > 0)
 			{
 				string result = null;
-				for (int i = 0; i < localItems.Count; i++)
+				for (int i = 0; i < items.Count; i++)
 				{
-					result = localItems[i].Text;
+					result = items[i].Text;
 					if (!String.IsNullOrEmpty(result))
 						return result;
 				}
@@ -292,8 +292,8 @@ namespace System.Windows.Forms.Generic
 		/// </summary>
 		public void SetActionDisplayLabel(MenuAction action, string value)
 		{
-			object localResult = _originalActionDisplayLabel[action];
-			if (localResult == null)
+			object originalLabel = _originalActionDisplayLabel[action];
+			if (originalLabel == null)
 				_originalActionDisplayLabel[action] = GetActionDisplayLabel(action);
 
 			foreach (IMenuItemHandle item in GetActionMenuItems(action))
@@ -334,11 +334,11 @@ namespace System.Windows.Forms.Generic
 		{
 			foreach (IMenuItemHandle item in sender.Items)
 			{
-				ActionCode localValue = GetAction(item);
-				if (localValue.Valid)
+				ActionCode action = GetAction(item);
+				if (action.Valid)
 				{
-					item.Checked = GetActionChecked(localValue.Value);
-					SafeEnableMenuItem(item, localValue.Value);
+					item.Checked = GetActionChecked(action.Value);
+					SafeEnableMenuItem(item, action.Value);
 				}
 				GenericMenuPopup(item);
 			}
