@@ -34,8 +34,7 @@ namespace System.Windows.Forms
 					{
 						if (String.Compare(Convert.ToString(entry.Key), resourceName, true) == 0)
 						{
-							Icon localResult = entry.Value as Icon;
-							return localResult;
+							return entry.Value as Icon;
 						}
 					}
 				}
