@@ -39,12 +39,12 @@ namespace System.Windows.Forms
 			// After GetHenhmetafile the Metafile no longer owns the handle, so this method must
 			// delete it.
 			IntPtr handle = mf.GetHenhmetafile(); // invalidates mf
-			if (!(handle.Equals(new IntPtr(0))))
+			if (!(handle.Equals(IntPtr.Zero)))
 			{
 				// The clipboard takes a separate copy. The original handle is deleted below
 				// whether or not the copy succeeds.
-				IntPtr clipHandle = CopyEnhMetaFile(handle, new IntPtr(0));
-				if (!clipHandle.Equals(new IntPtr(0)))
+				IntPtr clipHandle = CopyEnhMetaFile(handle, IntPtr.Zero);
+				if (!clipHandle.Equals(IntPtr.Zero))
 				{
 					// If opening or emptying the clipboard fails, the copied handle is not passed
 					// to the clipboard, and it is deleted here.
