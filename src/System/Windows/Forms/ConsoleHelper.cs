@@ -9,7 +9,7 @@ namespace System.Windows.Forms
 		private const int SW_HIDE = 0;
 		
 		[DllImport("kernel32.dll", EntryPoint = "GetConsoleWindow")]
-		private static extern IntPtr GetWindow();
+		private static extern IntPtr GetConsoleWindow();
 		
 		[DllImport("user32.dll")]
 		private static extern bool ShowWindow(IntPtr hwnd, int nCmdShow);
@@ -21,7 +21,7 @@ namespace System.Windows.Forms
 		public static void Run(Form mainForm)
 		{
 			// Only Windows has a console window to hide.
-			IntPtr hwnd = EnvironmentHelper.EnvironmentSupports(EnvironmentFeature.WindowsNativeLibraries) ? GetWindow() : IntPtr.Zero;
+			IntPtr hwnd = EnvironmentHelper.EnvironmentSupports(EnvironmentFeature.WindowsNativeLibraries) ? GetConsoleWindow() : IntPtr.Zero;
 			if (hwnd != IntPtr.Zero)
 				ShowWindow(hwnd, SW_HIDE);
 			Application.Run(mainForm);
