@@ -94,7 +94,7 @@ namespace Prolog.Memory
       _items.Add(item);
     }
 
-    private bool GetSymbols(char c, string list)
+    private bool IsOneOf(char c, string list)
     {
       if (list.IndexOf(c) >= 0) return true;
       return false;
@@ -114,19 +114,19 @@ namespace Prolog.Memory
           result |= NameSymbols.Underscore;
           break;
           default:
-          if (GetSymbols(c, SpecialSymbols))
+          if (IsOneOf(c, SpecialSymbols))
           {
             result |= NameSymbols.Special;
           }
-          else if (GetSymbols(c, "0123456789"))
+          else if (IsOneOf(c, "0123456789"))
           {
             result |= NameSymbols.Number;
           }
-          else if (GetSymbols(c, "ABCDEFGHIJKLMNOPQRSTUVWXYZ"))
+          else if (IsOneOf(c, "ABCDEFGHIJKLMNOPQRSTUVWXYZ"))
           {
             result |= NameSymbols.UpperAlpha;
           }
-          else if (GetSymbols(c, "abcdefghijklmnopqrstuvwxyz"))
+          else if (IsOneOf(c, "abcdefghijklmnopqrstuvwxyz"))
           {
             result |= NameSymbols.LowerAlpha;
           }
