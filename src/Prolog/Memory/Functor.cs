@@ -7,9 +7,9 @@ namespace Prolog.Memory
     private string _name;
     private ICell[] _arguments;
 
-    public Functor(string name)
+    public Functor(string functorId)
     {
-      FunctorId = name;
+      FunctorId = functorId;
     }
 
     public Functor(string name, int arity)
