@@ -59,8 +59,7 @@ namespace Prolog.Memory
       {
         // Growing keeps existing arguments and leaves new slots null; shrinking drops the trailing
         // ones. Setting 0 discards the array, so Arity reads 0 again.
-        int last = Arity;
-        if (value != last)
+        if (value != Arity)
         {
           if (value == 0)
           {
