@@ -95,10 +95,10 @@ namespace System.IO.Compression
         private bool pReadOnly;
         public bool ReadOnly { get { return pReadOnly; } set { pReadOnly = value; } }
         
-        private bool Extract(string archiveFile, string Folder, IProgress observer)
+        private bool Extract(string archiveFile, string folder, IProgress observer)
         {
             MakeSureFileIsValid(archiveFile);
-            return InternalExtract(archiveFile, new FolderWriter(this, Folder), observer);
+            return InternalExtract(archiveFile, new FolderWriter(this, folder), observer);
         }
 
         static string CleanZipName(string name)
@@ -147,13 +147,13 @@ namespace System.IO.Compression
             try
             {
                 bool isObserve = observer != null;
-                Stream originalStuff = File.OpenRead(ArchiveFile);
+                Stream archiveStream = File.OpenRead(ArchiveFile);
                 if (isObserve)
-                    observer.Open(0, (ulong)originalStuff.Length);
+                    observer.Open(0, (ulong)archiveStream.Length);
 
                 try
                 {
-                    using (ZipInputStream inputStream = new ZipInputStream(originalStuff))
+                    using (ZipInputStream inputStream = new ZipInputStream(archiveStream))
                     {
                         ZipEntry entry;
                         while ((entry = inputStream.GetNextEntry()) != null)
@@ -199,7 +199,7 @@ namespace System.IO.Compression
                                             {
                                                 // Step returning false cancels; the exception passes
                                                 // through the catch below unchanged.
-                                                if (!observer.Step((ulong)originalStuff.Position))
+                                                if (!observer.Step((ulong)archiveStream.Position))
                                                     throw new OperationCanceledException();
                                             }
                                         }
@@ -299,7 +299,7 @@ namespace System.IO.Compression
                 pUniqueCounter++;
                 // Each duplicate gets the next counter value and keeps its extension, e.g. the
                 // third clash for "Data.txt" becomes "_$3.txt".
-                renamed.TemporaryName = new NameBuffer(string.Format("_${0}{1}", pUniqueCounter, name.Extension));
+                renamed.TemporaryName = new NameBuffer(string.Format(TemporaryPrefix + "{0}{1}", pUniqueCounter, name.Extension));
                 Add(renamed);
             }
 
@@ -582,7 +582,7 @@ namespace System.IO.Compression
                 return _prefix + fileName;
             }
 
-            #region IFolderFeeder Members
+            #region IFileFeeder Members
 
             public string[] GetFiles()
             {
@@ -675,9 +675,9 @@ namespace System.IO.Compression
                     foreach (string file in files)
                     {
                         string entryName = feeder.InternalNameToCompressedName(file);
-                        using (Stream zipStuff = feeder.GetInputStream(file))
+                        using (Stream source = feeder.GetInputStream(file))
                         {
-                            long len = zipStuff.Length;
+                            long len = source.Length;
                             long chunkSize = feeder.GetChunkSize(file);
                             // Splits a file into several entries only when a positive chunk size
                             // is smaller than the file.
@@ -713,7 +713,7 @@ namespace System.IO.Compression
                                             {
                                                 break;
                                             }
-                                            sizeRead = zipStuff.Read(data, 0, size);
+                                            sizeRead = source.Read(data, 0, size);
                                             newFile.Write(data, 0, sizeRead);
                                             if (isObserver)
                                             {
@@ -745,7 +745,7 @@ namespace System.IO.Compression
                                     int sizeRead;
                                     do
                                     {
-                                        sizeRead = zipStuff.Read(data, 0, data.Length);
+                                        sizeRead = source.Read(data, 0, data.Length);
                                         newFile.Write(data, 0, sizeRead);
                                         if (isObserver)
                                         {
