@@ -52,7 +52,7 @@ namespace System.IO
 			public void Dispose()
 			{
 				_container.UnLockRecord(_current);
-				_current = 0;
+				_current = NoRecord;
 			}
 
 			/// <summary>
@@ -71,10 +71,10 @@ namespace System.IO
 					{
 						uint next;
 
-						if (_current == 0)
+						if (_current == NoRecord)
 						{
 							next = _container._header.FirstDataRecord;
-							if (next == 0)
+							if (next == NoRecord)
 								return false;
 							// _current is 0 at this point, so this unlock does nothing. Lock and
 							// unlock ignore NoRecord.
@@ -86,7 +86,7 @@ namespace System.IO
 						{
 							Record buffer = _container.ReadRecord(_current, false);
 							next = buffer.NextRecordNumber;
-							if (next == 0)
+							if (next == NoRecord)
 								return false;
 							_container.UnLockRecord(_current);
 							_current = next;
@@ -107,7 +107,7 @@ namespace System.IO
 			public void Reset()
 			{
 				_container.UnLockRecord(_current);
-				_current = 0;
+				_current = NoRecord;
 			}
 		}
 
@@ -495,17 +495,17 @@ namespace System.IO
 				if (_header.LastFreeRecord == NoRecord)
 				{
 					// Add at the end
-					buffer.RecordNumber = (uint)(1 + _header.RecordCount);
+					buffer.RecordNumber = 1 + _header.RecordCount;
 					_header.RecordCount++;
 				}
 				else
 				{
 					// Use a deleted record from the free chain
-					Record bu = ReadRecord(_header.FirstFreeRecord, false);
-					// The free head is taken first. Only the links of bu are read, so the old data
+					Record freeRecord = ReadRecord(_header.FirstFreeRecord, false);
+					// The free head is taken first. Only the links of freeRecord are read, so the old data
 					// of that slot is overwritten later by WriteRecord with writeData true.
-					InternalRemoveFromChain(ref bu, ref _header.FirstFreeRecord, ref _header.LastFreeRecord);
-					buffer.RecordNumber = bu.RecordNumber;
+					InternalRemoveFromChain(ref freeRecord, ref _header.FirstFreeRecord, ref _header.LastFreeRecord);
+					buffer.RecordNumber = freeRecord.RecordNumber;
 				}
 
 				// Add the new record to the end of the 'data' chain
