@@ -70,10 +70,9 @@ namespace System.IO {
     /// </summary>
     /// <param name="value">Line to write</param>
     public override void WriteLine(string value) {
-      TokenType tp;
       // The line is pushed first and then judged against its neighbours; a rule drops a line by
       // popping it after the fact, so only the last two or three lines are ever rewritten.
-      switch (tp = Tokens.Push(value)) {
+      switch (Tokens.Push(value)) {
         case TokenType.Blank: {
             // A blank line after a comment stays; a blank line at the very start, after another
             // blank or right after an opening brace is dropped.
