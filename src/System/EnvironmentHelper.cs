@@ -11,13 +11,11 @@ namespace System
 		public static bool EnvironmentSupports(EnvironmentFeature flags)
 		{
 			// Every requested flag must hold. The first one that fails returns false.
-			bool result = true;
 
 			// MonoNetFramework
 			if ((flags & EnvironmentFeature.MonoNetFramework) == EnvironmentFeature.MonoNetFramework)
 			{
-				bool b = (Type.GetType("Mono.Runtime") != null);
-				if (!b)
+				if (Type.GetType("Mono.Runtime") == null)
 					return false;
 			}
 			// MicrosoftNetFramework
@@ -52,7 +50,7 @@ namespace System
 					return false;
 			}
 
-			return result;
+			return true;
 		}
 	}
 }
