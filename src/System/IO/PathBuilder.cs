@@ -49,42 +49,41 @@ namespace System.IO
 		{
 			// The relative path runs from fromPath to toPath, with both resolved to full paths
 			// first.
-			PathBuilder b1 = new PathBuilder(fromPath);
-			return b1.GetRelativePath(toPath);
+			return new PathBuilder(fromPath).GetRelativePath(toPath);
 		}
 
 		public String GetRelativePath(String toPath)
 		{
-			PathBuilder b2 = new PathBuilder(toPath);
+			PathBuilder target = new PathBuilder(toPath);
 			int idx = 0;
 			// idx counts the leading segments the two paths share, compared without regard to
 			// case. For example, C:\a\b\c to C:\a\x gives idx 2.
 			for (; idx < Items.Count; idx++)
 			{
-				if (idx >= b2.Items.Count)
+				if (idx >= target.Items.Count)
 					break;
-				if (String.Compare(Items[idx], b2.Items[idx],true) != 0)
+				if (String.Compare(Items[idx], target.Items[idx],true) != 0)
 					break;
 			}
 			// Paths on different drives share no segment, so no relative path leads across.
 			if (idx == 0)
-				return b2.FullPath;
+				return target.FullPath;
 
-			PathBuilder bb = new PathBuilder();
+			PathBuilder result = new PathBuilder();
 			// Each segment of this path past the shared prefix becomes "..". In the example that
 			// is two segments, giving ..\..\x. The empty last segment of a path that ends with a
 			// separator is no folder.
 			for (int i = Items.Count - idx; i > 0; i--)
 			{
 				if (Items[idx + i - 1].Length != 0)
-					bb.Items.Add("..");
+					result.Items.Add("..");
 			}
-			for (int i = idx; i < b2.Items.Count; i++)
+			for (int i = idx; i < target.Items.Count; i++)
 			{
-				bb.Items.Add(b2.Items[i]);
+				result.Items.Add(target.Items[i]);
 			}
 
-			return bb.FullPath;
+			return result.FullPath;
 		}
 
 		#region Properties
