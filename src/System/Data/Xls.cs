@@ -10,7 +10,7 @@ namespace System.Data
         public static void SaveTable(DataTable table, string fileName)
         {
             // No reader and no progress observer; the table alone supplies the rows.
-            SaveTable(table, null, fileName, (IProgress)null);
+            SaveTable(table, null, fileName, null);
         }
 
         public static void SaveTable(DataTable table, System.Data.IDataReader reader, string fileName, IProgress observer)

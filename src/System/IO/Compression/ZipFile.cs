@@ -508,12 +508,12 @@ namespace System.IO.Compression
 
         public static void Extract(string archiveFile, IFileWriter writer)
         {
-            Extract((IProgress)null, archiveFile, writer);
+            Extract(null, archiveFile, writer);
         }
 
         public static void Extract(string archiveFile, string targetFolder)
         {
-            Extract((IProgress)null, archiveFile, targetFolder);
+            Extract(null, archiveFile, targetFolder);
         }
 
         public static void Create(string archiveFile, string sourceFolder, string[] sourceFiles)
