@@ -1793,7 +1793,7 @@ namespace Quest.Graph2D.Gui
                     ZoomOut(KeyPressed(Keys.Shift));
                     break;
 
-                case (char)27:
+                case (char)Keys.Escape:
                     if (CanGetMovingOrSelectingDescriptor() == true)
                     {
                         switch (MoveMode)
@@ -1912,12 +1912,10 @@ namespace Quest.Graph2D.Gui
                 case Keys.Right: if (down) UpdateScrollbar(horizontalScrollbar, 1, false); break;
 
                 // ctrl+down, etc
-                case Keys.Back | Keys.Space | Keys.Control: if (down) UpdateScrollbar(verticalScrollbar, 1, true); break;
-                // These combined key values are the numeric equivalents of Ctrl plus the arrow
-                // keys, which scroll by a full page.
-                case Keys.RButton | Keys.MButton | Keys.Space | Keys.Control: if (down) UpdateScrollbar(verticalScrollbar, -1, true); break;
-                case Keys.LButton | Keys.MButton | Keys.Space | Keys.Control: if (down) UpdateScrollbar(horizontalScrollbar, -1, true); break;
-                case Keys.LButton | Keys.RButton | Keys.MButton | Keys.Space | Keys.Control: if (down) UpdateScrollbar(horizontalScrollbar, 1, true); break;
+                case Keys.Down | Keys.Control: if (down) UpdateScrollbar(verticalScrollbar, 1, true); break;
+                case Keys.Up | Keys.Control: if (down) UpdateScrollbar(verticalScrollbar, -1, true); break;
+                case Keys.Left | Keys.Control: if (down) UpdateScrollbar(horizontalScrollbar, -1, true); break;
+                case Keys.Right | Keys.Control: if (down) UpdateScrollbar(horizontalScrollbar, 1, true); break;
 
                 // page up/down
                 case Keys.PageUp:
