@@ -212,8 +212,8 @@ namespace Quest.Graph2D
 				// pixels give 36.
 				labelSize.Height = labelPartHeight * labelParts.Length;
 
-				labelSize.Width += 6;
-				labelSize.Height += 6;
+				labelSize.Width += LabelBorder;
+				labelSize.Height += LabelBorder;
 
 				PointF fanPos = new PointF(fanPos0.X, fanPos0.Y);
 
@@ -249,8 +249,8 @@ namespace Quest.Graph2D
 
 				// Removes the 6-pixel padding used only for placement and keeps a 2-pixel margin
 				// around the text.
-				labelSize.Width += -6 + 2;
-				labelSize.Height += -6 + 2;
+				labelSize.Width += -LabelBorder + 2;
+				labelSize.Height += -LabelBorder + 2;
 				return Rectangle.Round(new RectangleF(fanPos.X - labelSize.Width / 2, fanPos.Y - labelSize.Height / 2, labelSize.Width, labelSize.Height));
 			}
 			return Rectangle.Empty;
@@ -311,8 +311,8 @@ namespace Quest.Graph2D
 					SizeF labelSize = canvas.MeasureString(_visibleLabel, Layout.Font);
 					labelSize.Height = LabelHeight * labelParts.Length;
 
-					labelSize.Width += 6;
-					labelSize.Height += 6;
+					labelSize.Width += LabelBorder;
+					labelSize.Height += LabelBorder;
 
 					PointF fanPos = new PointF(fanPos0.X, fanPos0.Y);
 
@@ -347,8 +347,8 @@ namespace Quest.Graph2D
 						// The background fill is drawn without the 6-pixel padding; the padded
 						// size is restored afterwards for text placement.
 						SizeF puffer = labelSize;
-						labelSize.Width += -6;
-						labelSize.Height += -6;
+						labelSize.Width += -LabelBorder;
+						labelSize.Height += -LabelBorder;
 						canvas.FillRectangle(Layout.BackgroundStyle, new RectangleF(fanPos.X - labelSize.Width / 2, fanPos.Y - labelSize.Height / 2, labelSize.Width, labelSize.Height));
 						labelSize = puffer;
 					}
@@ -362,7 +362,7 @@ namespace Quest.Graph2D
 					float labelLeft = fanPos.X - labelSize.Width / 2;
 					// The top is taken from the unpadded height so the text lines are centred on
 					// fanPos.
-					float labelTop = fanPos.Y - (labelSize.Height - 6) / 2;
+					float labelTop = fanPos.Y - (labelSize.Height - LabelBorder) / 2;
 
 					for (int i = 0; i < labelParts.Length; i++)
 					{

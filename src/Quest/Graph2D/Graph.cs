@@ -69,7 +69,7 @@ namespace Quest.Graph2D
 						{
 							if(node.Position.IsEmpty || !preserveNonEmptyPositions)
 								node.Position = layout.Position;
-							node.Pin = ((layout.Flags & 1) != 0);
+							node.Pin = ((layout.Flags & GraphLayout.NodeLayout.Flag_Pin) != 0);
 							// restore layering too! (issue 568)
 							Nodes.BringToFront(node);
 						}

@@ -383,7 +383,7 @@ namespace Quest.Graph2D
                         switch (Layout.TextWrapping)
                         {
                             case TextWrapping.Auto:
-                                float ratio = 6F;
+                                float ratio = NiceWidthToHeightTextWrappingRatio;
                                 var wantedSize = size;
                                 for (int loop_i = 1; loop_i <= 3; ++loop_i)
                                 {

@@ -133,7 +133,7 @@ namespace Quest.Graph2D.Gui
                     {
                         // Minimal delay between frames in ticks (10,000,000 per second); for
                         // example, 25 fps gives 1/25 * 10,000,000 = 400,000 ticks, or 40 ms.
-                        _minimalDrawingTicksDelay = Convert.ToInt64((1f / _desiredFrameRate) * 10000000);
+                        _minimalDrawingTicksDelay = Convert.ToInt64((1f / _desiredFrameRate) * TimeSpan.TicksPerSecond);
                     }
 
                     // Forget the last frame time so the next update draws right away under the new
@@ -195,7 +195,7 @@ namespace Quest.Graph2D.Gui
                     // The cached estimate is reused for half a second (10,000,000 / 2 ticks)
                     // before it is recomputed.
                     if (LastFpsUpdateTimeStampInTicks != 0 &&
-                        currentTicks - LastFpsUpdateTimeStampInTicks < 10000000 / 2)
+                        currentTicks - LastFpsUpdateTimeStampInTicks < TimeSpan.TicksPerSecond / 2)
                     {
                         return EstimatedAverageFrameRate;
                     }
@@ -221,7 +221,7 @@ namespace Quest.Graph2D.Gui
 
                 // Only samples from the last second are counted, so the count is the frames per
                 // second.
-                long estimatedFrameRateUpdateTimestamp = ticks - 10000000;
+                long estimatedFrameRateUpdateTimestamp = ticks - TimeSpan.TicksPerSecond;
 
                 for (int i = NumberOfSamples - 1; i >= 0; i--)
                 {
@@ -257,7 +257,7 @@ namespace Quest.Graph2D.Gui
                     // passed since the last refresh; the write index returns to zero only inside
                     // this branch.
                     if (CurrentSample == MaxNumberOfSamples ||
-                        (LastFpsUpdateTimeStampInTicks == 0 || currentTicks - LastFpsUpdateTimeStampInTicks >= 10000000 * MinUpdateDelayInSeconds))
+                        (LastFpsUpdateTimeStampInTicks == 0 || currentTicks - LastFpsUpdateTimeStampInTicks >= TimeSpan.TicksPerSecond * MinUpdateDelayInSeconds))
                     {
                         EstimatedAverageFrameRate = GetEstimatedAverageFrameRate(currentTicks);
 
