@@ -123,10 +123,10 @@ namespace Quest.Graph2D
             {
                 gsc = Color.White;
             }
-			Double darkenezizer = 0.75;
-            GroupSeparatorColor = Color.FromArgb(Convert.ToInt32(gsc.R * darkenezizer),
-                Convert.ToInt32(gsc.G * darkenezizer),
-                Convert.ToInt32(gsc.B * darkenezizer));
+			Double darkenFactor = 0.75;
+            GroupSeparatorColor = Color.FromArgb(Convert.ToInt32(gsc.R * darkenFactor),
+                Convert.ToInt32(gsc.G * darkenFactor),
+                Convert.ToInt32(gsc.B * darkenFactor));
         }
 
         /// <summary>
@@ -385,7 +385,7 @@ namespace Quest.Graph2D
                             case TextWrapping.Auto:
                                 float ratio = NiceWidthToHeightTextWrappingRatio;
                                 var wantedSize = size;
-                                for (int loop_i = 1; loop_i <= 3; ++loop_i)
+                                for (int pass = 1; pass <= 3; ++pass)
                                 {
                                     var wrapped =
                                         GraphTools.WordWrap(_labelLines,
@@ -396,12 +396,12 @@ namespace Quest.Graph2D
                                         );
                                     // If the first pass wraps nothing the measured size already
                                     // fits and is kept.
-                                    if (!wrapped && loop_i == 1)
+                                    if (!wrapped && pass == 1)
                                     {
                                         break;
                                     }
                                     MeasureLines(canvas, fontDims.Width, out size);
-                                    if (loop_i == 3)
+                                    if (pass == 3)
                                     {
                                         break;
                                     }
@@ -430,9 +430,9 @@ namespace Quest.Graph2D
                 {
                     // An unlabeled node is a square, 75% of the smaller of the padded "M" width
                     // and height.
-                    const float darkenezizer = 0.75F;
-                    float min = Math.Min((fontDims.Width + 4F) * darkenezizer,
-                        (fontDims.Height + 2F) * darkenezizer);
+                    const float squareScale = 0.75F;
+                    float min = Math.Min((fontDims.Width + 4F) * squareScale,
+                        (fontDims.Height + 2F) * squareScale);
                     Size = new Size((int)min, (int)min);
                 }
             }
@@ -501,19 +501,19 @@ namespace Quest.Graph2D
             // edge returns the centre.
             if (deltaX != 0.0)
             {
-                double factorX = (bounds.Left - fromPosition.X) / deltaX;
-                if (factorX >= 0.0 && factorX <= 1.0)
+                double leftFactor = (bounds.Left - fromPosition.X) / deltaX;
+                if (leftFactor >= 0.0 && leftFactor <= 1.0)
                 {
-                    int testHit = (int)(fromPosition.Y + factorX * deltaY);
+                    int testHit = (int)(fromPosition.Y + leftFactor * deltaY);
                     if (testHit >= bounds.Top && testHit <= bounds.Bottom)
                     {
                         return new Point(bounds.Left, testHit);
                     }
                 }
-                double factorY = (bounds.Right - fromPosition.X) / deltaX;
-                if (factorY >= 0.0 && factorY <= 1.0)
+                double rightFactor = (bounds.Right - fromPosition.X) / deltaX;
+                if (rightFactor >= 0.0 && rightFactor <= 1.0)
                 {
-                    int testHit = (int)(fromPosition.Y + factorY * deltaY);
+                    int testHit = (int)(fromPosition.Y + rightFactor * deltaY);
                     if (testHit >= bounds.Top && testHit <= bounds.Bottom)
                     {
                         return new Point(bounds.Right, testHit);
@@ -522,19 +522,19 @@ namespace Quest.Graph2D
             }
             if (deltaY != 0.0)
             {
-                double factorX = (bounds.Top - fromPosition.Y) / deltaY;
-                if (factorX >= 0.0 && factorX <= 1.0)
+                double topFactor = (bounds.Top - fromPosition.Y) / deltaY;
+                if (topFactor >= 0.0 && topFactor <= 1.0)
                 {
-                    int testHit = (int)(fromPosition.X + factorX * deltaX);
+                    int testHit = (int)(fromPosition.X + topFactor * deltaX);
                     if (testHit >= bounds.Left && testHit <= bounds.Right)
                     {
                         return new Point(testHit, bounds.Top);
                     }
                 }
-                double factorY = (bounds.Bottom - fromPosition.Y) / deltaY;
-                if (factorY >= 0.0 && factorY <= 1.0)
+                double bottomFactor = (bounds.Bottom - fromPosition.Y) / deltaY;
+                if (bottomFactor >= 0.0 && bottomFactor <= 1.0)
                 {
-                    int testHit = (int)(fromPosition.X + factorY * deltaX);
+                    int testHit = (int)(fromPosition.X + bottomFactor * deltaX);
                     if (testHit >= bounds.Left && testHit <= bounds.Right)
                     {
                         return new Point(testHit, bounds.Bottom);

@@ -154,13 +154,13 @@ namespace Quest.Graph2D
         {
             if (updateLevel == 0)
             {
-                int itemCount = Count - 1;
+                int lastIndex = Count - 1;
                 // A node already at the end, or no longer in the collection, needs no move and
                 // returns false. Example: with Count 5, item.Index 1 moves nodes 2..4 down to
                 // 1..3, and the item goes to slot 4.
-                if (item != null && item.Index != NullIndex && item.Index != itemCount)
+                if (item != null && item.Index != NullIndex && item.Index != lastIndex)
                 {
-                    for (int i = item.Index + 1; i <= itemCount; i++)
+                    for (int i = item.Index + 1; i <= lastIndex; i++)
                     {
                         Node value = this[i];
                         // Nulling the slot first stops the node being unlinked when its old slot
@@ -168,7 +168,7 @@ namespace Quest.Graph2D
                         this[i] = null;
                         this[i - 1] = value;
                     }
-                    this[itemCount] = item;
+                    this[lastIndex] = item;
                     return true;
                 }
                 return false;

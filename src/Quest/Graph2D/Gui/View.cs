@@ -1142,13 +1142,13 @@ namespace Quest.Graph2D.Gui
         {
             // The distance from the picked node's current position to the mouse, corrected by the
             // pick shift, is applied to every selected node.
-            Point originalPosition = new Point(aX + _pickedShift.X - _pickedNode.Position.X, anY + _pickedShift.Y - _pickedNode.Position.Y);
+            Point delta = new Point(aX + _pickedShift.X - _pickedNode.Position.X, anY + _pickedShift.Y - _pickedNode.Position.Y);
 
-            if (originalPosition.X != 0 || originalPosition.Y != 0)
+            if (delta.X != 0 || delta.Y != 0)
             {
                 foreach (Node node in SelectedNodes)
                 {
-                    node.Position = new Point(node.Position.X + originalPosition.X, node.Position.Y + originalPosition.Y);
+                    node.Position = new Point(node.Position.X + delta.X, node.Position.Y + delta.Y);
                 }
 
                 GraphChanged();
@@ -1838,7 +1838,7 @@ namespace Quest.Graph2D.Gui
 
             if (ViewportBounds.Contains(pt) && MoveMode == MouseMoveMode.None)
             {
-                Point point = ViewportCoordinateToGraphCoordinate(pt);
+                Point mouseGraphBefore = ViewportCoordinateToGraphCoordinate(pt);
 
                 if (e.Delta > 0)
                 {
@@ -1862,7 +1862,7 @@ namespace Quest.Graph2D.Gui
 
                 // Shifts the center so the graph point under the cursor stays under the cursor
                 // after the zoom.
-                GraphCenter = new Point(GraphCenter.X - mouseGraphAfter.X + point.X, GraphCenter.Y - mouseGraphAfter.Y + point.Y);
+                GraphCenter = new Point(GraphCenter.X - mouseGraphAfter.X + mouseGraphBefore.X, GraphCenter.Y - mouseGraphAfter.Y + mouseGraphBefore.Y);
                 Redraw();
             }
         }
@@ -2485,9 +2485,9 @@ namespace Quest.Graph2D.Gui
             }
             else
             {
-                using (SolidBrush buffer = new SolidBrush(BackColor))
+                using (SolidBrush background = new SolidBrush(BackColor))
                 {
-                    e.Graphics.FillRectangle(buffer, e.ClipRectangle);
+                    e.Graphics.FillRectangle(background, e.ClipRectangle);
                 }
 
                 DoPaint(e.Graphics, e);
