@@ -146,7 +146,7 @@ namespace Quest.Graph2D
 			// The clone holds the same Edge objects as this collection, not copies.
 			EdgeCollectionBase result = new EdgeCollectionBase();
 			foreach (Edge edge in this)
-				result.Add((Edge)edge);
+				result.Add(edge);
 			return result;
 		}
 

@@ -131,9 +131,9 @@ namespace Quest.Graph2D
 			double alpha = ((double)foreground.A) / 255;
 			double beta = 1 - alpha;
 			return Color.FromArgb(255,
-				(int)(byte) (foreground.R * alpha + background.R * beta),
-				(int)(byte) (foreground.G * alpha + background.G * beta),
-				(int)(byte) (foreground.B * alpha + background.B * beta)
+				(byte) (foreground.R * alpha + background.R * beta),
+				(byte) (foreground.G * alpha + background.G * beta),
+				(byte) (foreground.B * alpha + background.B * beta)
 				);
 		}
 

@@ -756,11 +756,11 @@ namespace Quest.Graph2D.Gui
                     // adds each edge only once.
                     if (edge.From != null && edge.From.Selected == true)
                     {
-                        ((ICollection<Edge>)_cachedSelectedEdges).Add(edge);
+                        _cachedSelectedEdges.Add(edge);
                     }
                     else if (edge.To != null && edge.To.Selected == true)
                     {
-                        ((ICollection<Edge>)_cachedSelectedEdges).Add(edge);
+                        _cachedSelectedEdges.Add(edge);
                     }
                 }
 
@@ -856,19 +856,19 @@ namespace Quest.Graph2D.Gui
 
         public void GraphChanged(ResponseMode mode = ResponseMode.Interactive)
         {
-            GraphChanged(mode, (Action)null);
+            GraphChanged(mode, null);
         }
 
 
         public void GraphChanged(Node newNode)
         {
-            GraphChanged((IEnumerable<Node>)new Node[] { newNode });
+            GraphChanged(new Node[] { newNode });
         }
 
 
         public void GraphChanged(Edge newEdge)
         {
-            GraphChanged((IEnumerable<Edge>)new Edge[] { newEdge });
+            GraphChanged(new Edge[] { newEdge });
         }
 
 
@@ -1299,7 +1299,7 @@ namespace Quest.Graph2D.Gui
             // Shift-clicking a node that is already selected removes it and starts no drag.
             if (SelectedNodes.Contains(_pickedNode) && KeyPressed(ControlKeyMultiSelectMode))
             {
-                ((ICollection<Node>)SelectedNodes).Remove(_pickedNode);
+                SelectedNodes.Remove(_pickedNode);
                 return;
             }
 
@@ -1632,7 +1632,7 @@ namespace Quest.Graph2D.Gui
                                 case SelectingOperation.Toggle:
                                     if (SelectedNodes.Contains(node) == true)
                                     {
-                                        ((ICollection<Node>)SelectedNodes).Remove(node);
+                                        SelectedNodes.Remove(node);
                                     }
                                     else
                                     {
@@ -1650,7 +1650,7 @@ namespace Quest.Graph2D.Gui
                                 case SelectingOperation.Remove:
                                     if (SelectedNodes.Contains(node) == true)
                                     {
-                                        ((ICollection<Node>)SelectedNodes).Remove(node);
+                                        SelectedNodes.Remove(node);
                                     }
                                     break;
                             }
