@@ -53,8 +53,7 @@ namespace Quest
 			var menu = new ContextMenu();
 			foreach (Command command in Enum.GetValues(typeof(Command)))
 			{
-				Command c = command;
-				_actions.SetAction(MenuHandleFactory.GetHandle(menu.MenuItems.Add(CommandLabels[(int)c], (s, e) => Perform(c))), c);
+				_actions.SetAction(MenuHandleFactory.GetHandle(menu.MenuItems.Add(CommandLabels[(int)command], (s, e) => Perform(command))), command);
 			}
 			menu.Popup += (s, e) => _actions.GenericMenuPopup(MenuHandleFactory.GetHandle(menu));
 			_view.ContextMenu = menu;

@@ -492,28 +492,25 @@ namespace Quest.Graph2D
         {
             Point position = new Point(bounds.Left + bounds.Width / 2,
                 bounds.Top + bounds.Height / 2);
-            Point result = position;
-            Point fromPosition = position;
-            Point toPosition = lookAt;
-            double deltaX = toPosition.X - fromPosition.X;
-            double deltaY = (toPosition.Y - fromPosition.Y);
+            double deltaX = lookAt.X - position.X;
+            double deltaY = (lookAt.Y - position.Y);
             // The left and right edges are tried before top and bottom; a segment that meets no
             // edge returns the centre.
             if (deltaX != 0.0)
             {
-                double leftFactor = (bounds.Left - fromPosition.X) / deltaX;
+                double leftFactor = (bounds.Left - position.X) / deltaX;
                 if (leftFactor >= 0.0 && leftFactor <= 1.0)
                 {
-                    int testHit = (int)(fromPosition.Y + leftFactor * deltaY);
+                    int testHit = (int)(position.Y + leftFactor * deltaY);
                     if (testHit >= bounds.Top && testHit <= bounds.Bottom)
                     {
                         return new Point(bounds.Left, testHit);
                     }
                 }
-                double rightFactor = (bounds.Right - fromPosition.X) / deltaX;
+                double rightFactor = (bounds.Right - position.X) / deltaX;
                 if (rightFactor >= 0.0 && rightFactor <= 1.0)
                 {
-                    int testHit = (int)(fromPosition.Y + rightFactor * deltaY);
+                    int testHit = (int)(position.Y + rightFactor * deltaY);
                     if (testHit >= bounds.Top && testHit <= bounds.Bottom)
                     {
                         return new Point(bounds.Right, testHit);
@@ -522,26 +519,26 @@ namespace Quest.Graph2D
             }
             if (deltaY != 0.0)
             {
-                double topFactor = (bounds.Top - fromPosition.Y) / deltaY;
+                double topFactor = (bounds.Top - position.Y) / deltaY;
                 if (topFactor >= 0.0 && topFactor <= 1.0)
                 {
-                    int testHit = (int)(fromPosition.X + topFactor * deltaX);
+                    int testHit = (int)(position.X + topFactor * deltaX);
                     if (testHit >= bounds.Left && testHit <= bounds.Right)
                     {
                         return new Point(testHit, bounds.Top);
                     }
                 }
-                double bottomFactor = (bounds.Bottom - fromPosition.Y) / deltaY;
+                double bottomFactor = (bounds.Bottom - position.Y) / deltaY;
                 if (bottomFactor >= 0.0 && bottomFactor <= 1.0)
                 {
-                    int testHit = (int)(fromPosition.X + bottomFactor * deltaX);
+                    int testHit = (int)(position.X + bottomFactor * deltaX);
                     if (testHit >= bounds.Left && testHit <= bounds.Right)
                     {
                         return new Point(testHit, bounds.Bottom);
                     }
                 }
             }
-            return result;
+            return position;
         }
         public Point BoundaryHit(Point lookAt)
         {
@@ -649,8 +646,7 @@ namespace Quest.Graph2D
         {
             // Matching ignores case by upper-casing both sides; a null text never matches, but a
             // null filter throws.
-            bool result = (text != null) && (text.ToUpper().IndexOf(filterExpression.ToUpper()) >= 0);
-            return result;
+            return (text != null) && (text.ToUpper().IndexOf(filterExpression.ToUpper()) >= 0);
         }
 
         public virtual bool Contains(string filterExpression)

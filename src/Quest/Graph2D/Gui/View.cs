@@ -120,10 +120,7 @@ namespace Quest.Graph2D.Gui
             }
             set
             {
-                int? cv = value;
-                int? ov = _desiredFrameRate;
-
-                if (cv != ov)
+                if (value != _desiredFrameRate)
                 {
                     // Zero is treated like null, so a rate of 0 turns throttling off instead of
                     // dividing by zero below.
@@ -619,10 +616,7 @@ namespace Quest.Graph2D.Gui
 
             set
             {
-                SmoothingMode? cv = _smoothingMode;
-                SmoothingMode? nv = value;
-
-                if (cv != nv)
+                if (_smoothingMode != value)
                 {
                     _smoothingMode = value;
                     Redraw();
@@ -1552,9 +1546,7 @@ namespace Quest.Graph2D.Gui
                     MakeVisible(e.X, e.Y);
 
                     Point point = MouseCoordinateToGraphCoordinate(new Point(e.X, e.Y));
-                    Point originalPosition = new Point(point.X - _originalPickPosition.X, point.Y - _originalPickPosition.Y);
-
-                    _movedDistance = new Point(originalPosition.X, originalPosition.Y);
+                    _movedDistance = new Point(point.X - _originalPickPosition.X, point.Y - _originalPickPosition.Y);
                     Redraw();
                     break;
                 }
@@ -1802,8 +1794,7 @@ namespace Quest.Graph2D.Gui
                             {
                                 // Escape moves the nodes back to the grab point, deletes the
                                 // clones and restores the original selection.
-                                Point point = new Point(_originalPickPosition.X, _originalPickPosition.Y);
-                                MovePicker(point.X, point.Y);
+                                MovePicker(_originalPickPosition.X, _originalPickPosition.Y);
 
                                 if (_originalSelection != null && DeleteSelection())
                                 {
