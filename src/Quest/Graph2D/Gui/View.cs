@@ -120,10 +120,7 @@ namespace Quest.Graph2D.Gui
             }
             set
             {
-                int? cv = value;
-                int? ov = _desiredFrameRate;
-
-                if (cv != ov)
+                if (value != _desiredFrameRate)
                 {
                     // Zero is treated like null, so a rate of 0 turns throttling off instead of
                     // dividing by zero below.
@@ -133,7 +130,7 @@ namespace Quest.Graph2D.Gui
                     {
                         // Minimal delay between frames in ticks (10,000,000 per second); for
                         // example, 25 fps gives 1/25 * 10,000,000 = 400,000 ticks, or 40 ms.
-                        _minimalDrawingTicksDelay = Convert.ToInt64((1f / _desiredFrameRate) * 10000000);
+                        _minimalDrawingTicksDelay = Convert.ToInt64((1f / _desiredFrameRate) * TimeSpan.TicksPerSecond);
                     }
 
                     // Forget the last frame time so the next update draws right away under the new
@@ -195,7 +192,7 @@ namespace Quest.Graph2D.Gui
                     // The cached estimate is reused for half a second (10,000,000 / 2 ticks)
                     // before it is recomputed.
                     if (LastFpsUpdateTimeStampInTicks != 0 &&
-                        currentTicks - LastFpsUpdateTimeStampInTicks < 10000000 / 2)
+                        currentTicks - LastFpsUpdateTimeStampInTicks < TimeSpan.TicksPerSecond / 2)
                     {
                         return EstimatedAverageFrameRate;
                     }
@@ -221,7 +218,7 @@ namespace Quest.Graph2D.Gui
 
                 // Only samples from the last second are counted, so the count is the frames per
                 // second.
-                long estimatedFrameRateUpdateTimestamp = ticks - 10000000;
+                long estimatedFrameRateUpdateTimestamp = ticks - TimeSpan.TicksPerSecond;
 
                 for (int i = NumberOfSamples - 1; i >= 0; i--)
                 {
@@ -257,7 +254,7 @@ namespace Quest.Graph2D.Gui
                     // passed since the last refresh; the write index returns to zero only inside
                     // this branch.
                     if (CurrentSample == MaxNumberOfSamples ||
-                        (LastFpsUpdateTimeStampInTicks == 0 || currentTicks - LastFpsUpdateTimeStampInTicks >= 10000000 * MinUpdateDelayInSeconds))
+                        (LastFpsUpdateTimeStampInTicks == 0 || currentTicks - LastFpsUpdateTimeStampInTicks >= TimeSpan.TicksPerSecond * MinUpdateDelayInSeconds))
                     {
                         EstimatedAverageFrameRate = GetEstimatedAverageFrameRate(currentTicks);
 
@@ -619,10 +616,7 @@ namespace Quest.Graph2D.Gui
 
             set
             {
-                SmoothingMode? cv = _smoothingMode;
-                SmoothingMode? nv = value;
-
-                if (cv != nv)
+                if (_smoothingMode != value)
                 {
                     _smoothingMode = value;
                     Redraw();
@@ -756,11 +750,11 @@ namespace Quest.Graph2D.Gui
                     // adds each edge only once.
                     if (edge.From != null && edge.From.Selected == true)
                     {
-                        ((ICollection<Edge>)_cachedSelectedEdges).Add(edge);
+                        _cachedSelectedEdges.Add(edge);
                     }
                     else if (edge.To != null && edge.To.Selected == true)
                     {
-                        ((ICollection<Edge>)_cachedSelectedEdges).Add(edge);
+                        _cachedSelectedEdges.Add(edge);
                     }
                 }
 
@@ -856,19 +850,19 @@ namespace Quest.Graph2D.Gui
 
         public void GraphChanged(ResponseMode mode = ResponseMode.Interactive)
         {
-            GraphChanged(mode, (Action)null);
+            GraphChanged(mode, null);
         }
 
 
         public void GraphChanged(Node newNode)
         {
-            GraphChanged((IEnumerable<Node>)new Node[] { newNode });
+            GraphChanged(new Node[] { newNode });
         }
 
 
         public void GraphChanged(Edge newEdge)
         {
-            GraphChanged((IEnumerable<Edge>)new Edge[] { newEdge });
+            GraphChanged(new Edge[] { newEdge });
         }
 
 
@@ -1142,13 +1136,13 @@ namespace Quest.Graph2D.Gui
         {
             // The distance from the picked node's current position to the mouse, corrected by the
             // pick shift, is applied to every selected node.
-            Point originalPosition = new Point(aX + _pickedShift.X - _pickedNode.Position.X, anY + _pickedShift.Y - _pickedNode.Position.Y);
+            Point delta = new Point(aX + _pickedShift.X - _pickedNode.Position.X, anY + _pickedShift.Y - _pickedNode.Position.Y);
 
-            if (originalPosition.X != 0 || originalPosition.Y != 0)
+            if (delta.X != 0 || delta.Y != 0)
             {
                 foreach (Node node in SelectedNodes)
                 {
-                    node.Position = new Point(node.Position.X + originalPosition.X, node.Position.Y + originalPosition.Y);
+                    node.Position = new Point(node.Position.X + delta.X, node.Position.Y + delta.Y);
                 }
 
                 GraphChanged();
@@ -1299,7 +1293,7 @@ namespace Quest.Graph2D.Gui
             // Shift-clicking a node that is already selected removes it and starts no drag.
             if (SelectedNodes.Contains(_pickedNode) && KeyPressed(ControlKeyMultiSelectMode))
             {
-                ((ICollection<Node>)SelectedNodes).Remove(_pickedNode);
+                SelectedNodes.Remove(_pickedNode);
                 return;
             }
 
@@ -1552,9 +1546,7 @@ namespace Quest.Graph2D.Gui
                     MakeVisible(e.X, e.Y);
 
                     Point point = MouseCoordinateToGraphCoordinate(new Point(e.X, e.Y));
-                    Point originalPosition = new Point(point.X - _originalPickPosition.X, point.Y - _originalPickPosition.Y);
-
-                    _movedDistance = new Point(originalPosition.X, originalPosition.Y);
+                    _movedDistance = new Point(point.X - _originalPickPosition.X, point.Y - _originalPickPosition.Y);
                     Redraw();
                     break;
                 }
@@ -1632,7 +1624,7 @@ namespace Quest.Graph2D.Gui
                                 case SelectingOperation.Toggle:
                                     if (SelectedNodes.Contains(node) == true)
                                     {
-                                        ((ICollection<Node>)SelectedNodes).Remove(node);
+                                        SelectedNodes.Remove(node);
                                     }
                                     else
                                     {
@@ -1650,7 +1642,7 @@ namespace Quest.Graph2D.Gui
                                 case SelectingOperation.Remove:
                                     if (SelectedNodes.Contains(node) == true)
                                     {
-                                        ((ICollection<Node>)SelectedNodes).Remove(node);
+                                        SelectedNodes.Remove(node);
                                     }
                                     break;
                             }
@@ -1793,7 +1785,7 @@ namespace Quest.Graph2D.Gui
                     ZoomOut(KeyPressed(Keys.Shift));
                     break;
 
-                case (char)27:
+                case (char)Keys.Escape:
                     if (CanGetMovingOrSelectingDescriptor() == true)
                     {
                         switch (MoveMode)
@@ -1802,8 +1794,7 @@ namespace Quest.Graph2D.Gui
                             {
                                 // Escape moves the nodes back to the grab point, deletes the
                                 // clones and restores the original selection.
-                                Point point = new Point(_originalPickPosition.X, _originalPickPosition.Y);
-                                MovePicker(point.X, point.Y);
+                                MovePicker(_originalPickPosition.X, _originalPickPosition.Y);
 
                                 if (_originalSelection != null && DeleteSelection())
                                 {
@@ -1838,7 +1829,7 @@ namespace Quest.Graph2D.Gui
 
             if (ViewportBounds.Contains(pt) && MoveMode == MouseMoveMode.None)
             {
-                Point point = ViewportCoordinateToGraphCoordinate(pt);
+                Point mouseGraphBefore = ViewportCoordinateToGraphCoordinate(pt);
 
                 if (e.Delta > 0)
                 {
@@ -1862,7 +1853,7 @@ namespace Quest.Graph2D.Gui
 
                 // Shifts the center so the graph point under the cursor stays under the cursor
                 // after the zoom.
-                GraphCenter = new Point(GraphCenter.X - mouseGraphAfter.X + point.X, GraphCenter.Y - mouseGraphAfter.Y + point.Y);
+                GraphCenter = new Point(GraphCenter.X - mouseGraphAfter.X + mouseGraphBefore.X, GraphCenter.Y - mouseGraphAfter.Y + mouseGraphBefore.Y);
                 Redraw();
             }
         }
@@ -1912,12 +1903,10 @@ namespace Quest.Graph2D.Gui
                 case Keys.Right: if (down) UpdateScrollbar(horizontalScrollbar, 1, false); break;
 
                 // ctrl+down, etc
-                case Keys.Back | Keys.Space | Keys.Control: if (down) UpdateScrollbar(verticalScrollbar, 1, true); break;
-                // These combined key values are the numeric equivalents of Ctrl plus the arrow
-                // keys, which scroll by a full page.
-                case Keys.RButton | Keys.MButton | Keys.Space | Keys.Control: if (down) UpdateScrollbar(verticalScrollbar, -1, true); break;
-                case Keys.LButton | Keys.MButton | Keys.Space | Keys.Control: if (down) UpdateScrollbar(horizontalScrollbar, -1, true); break;
-                case Keys.LButton | Keys.RButton | Keys.MButton | Keys.Space | Keys.Control: if (down) UpdateScrollbar(horizontalScrollbar, 1, true); break;
+                case Keys.Down | Keys.Control: if (down) UpdateScrollbar(verticalScrollbar, 1, true); break;
+                case Keys.Up | Keys.Control: if (down) UpdateScrollbar(verticalScrollbar, -1, true); break;
+                case Keys.Left | Keys.Control: if (down) UpdateScrollbar(horizontalScrollbar, -1, true); break;
+                case Keys.Right | Keys.Control: if (down) UpdateScrollbar(horizontalScrollbar, 1, true); break;
 
                 // page up/down
                 case Keys.PageUp:
@@ -2487,9 +2476,9 @@ namespace Quest.Graph2D.Gui
             }
             else
             {
-                using (SolidBrush buffer = new SolidBrush(BackColor))
+                using (SolidBrush background = new SolidBrush(BackColor))
                 {
-                    e.Graphics.FillRectangle(buffer, e.ClipRectangle);
+                    e.Graphics.FillRectangle(background, e.ClipRectangle);
                 }
 
                 DoPaint(e.Graphics, e);
